@@ -17,13 +17,13 @@ namespace ImageFilters
 
         public void Run()
         {
-            byte[] scanLineA = this.Source.ScanLine;
+            byte[] scanLineA = this.Source.GetPixels();
             int vWidth = this.Source.Width - 1;
 
             // Column index is mirrored: ColumnIndex 0 reads the rightmost column, Width - 1.
             int vImageStartRow = vWidth - this.ColumnIndex;
 
-            int vStartAddress = this.Source.GetBits(vImageStartRow, 0);
+            int vStartAddress = this.Source.PixelIndex(vImageStartRow, 0);
 
             for (int vTargetRow = 0; vTargetRow < this.PixelCount; vTargetRow++)
             {

@@ -127,12 +127,12 @@ namespace ImageFilters
         }
 
         /// <summary>
-        /// The sampler is chosen per Run call; any value other than NearestNeighbor takes the
+        /// The sampler is chosen per Run call; any value other than NearestNeighbour takes the
         /// bilinear path.
         /// </summary>
         public void Run()
         {
-            if (GetSampler() == Interpolation.NearestNeighbor)
+            if (GetSampler() == Interpolation.NearestNeighbour)
             {
                 RunNearest();
             }

@@ -43,14 +43,14 @@ namespace ImageFilters
 
         public void Run()
         {
-            byte[] scanLine = this.Source.ScanLine;
+            byte[] scanLine = this.Source.GetPixels();
             // The step is negated for bottom-up bitmaps so that moving by it always goes one row
             // up in image space.
             int vScanlineStep = this.Source.Stride * ((this.Source.IsTopDown) ? 1 : -1);
 
             int vImageStartRow = this.RowIndex;
 
-            int vStartAddress = this.Source.GetBits(vImageStartRow, this.Source.Height - 1);
+            int vStartAddress = this.Source.PixelIndex(vImageStartRow, this.Source.Height - 1);
 
             for (int vTargetRow = 0; vTargetRow < this.PixelCount; vTargetRow++)
             {

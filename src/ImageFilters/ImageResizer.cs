@@ -35,7 +35,7 @@ namespace ImageFilters
 		/// </summary>
 		public void Run()
 		{
-			if (this.Mode == ResizeInterpolation.Nearest)
+			if (this.Mode == ResizeInterpolation.NearestNeighbour)
 			{
 				DoNearestRender();
 			}

@@ -26,7 +26,7 @@ namespace ImageFilters
 
         public void Run()
         {
-            if (this.Mode == Interpolation.Nearest)
+            if (this.Mode == Interpolation.NearestNeighbour)
             {
                 // Angle is in degrees; this converts it to radians, so 90 becomes about 1.5708.
                 DoRenderR((float)(this.Angle * 2d * Math.PI) / 360f);
@@ -44,7 +44,7 @@ namespace ImageFilters
             byte xOndLt = (byte)(((this.FillColor & 0x00FF00) >> 8));
             byte xOndBt = (byte)((this.FillColor & 0x0000FF));
 
-            byte[] sourcePixelsData = this.Source.ScanLine;
+            byte[] sourcePixelsData = this.Source.GetPixels();
 
             for (int j = 0; j < TargetWidth; j++)
             {
@@ -88,7 +88,7 @@ namespace ImageFilters
 
                 // The bounds test uses the float values, so a position between -1 and 0 is
                 // rejected here although it would truncate to 0.
-                if (sn < 0 || sn >= this.SourceHeight || cs < 0 || cs >= this.SourceWidth)
+                if (sn < 0 || sn >= this.SourceWidth || cs < 0 || cs >= this.SourceHeight)
                 {
                     this.DestPixels[dstOffset++] = xOndBt;
                     this.DestPixels[dstOffset++] = xOndLt;
@@ -98,8 +98,8 @@ namespace ImageFilters
                 {
                     // At the last row or column the neighbour offset drops to 0, so the border
                     // pixel is reused instead of reading past the edge.
-                    int constN = ((int)sn < this.SourceHeight - 1) ? 3 : 0;
-                    int constM = (u1 < this.SourceWidth - 1) ? 1 : 0;
+                    int constN = ((int)sn < this.SourceWidth - 1) ? 3 : 0;
+                    int constM = (u1 < this.SourceHeight - 1) ? 1 : 0;
 
                     int u1TrueTargetHeight = this.RowOffsets[u1];
                     int u1Plus1TyTargetHeight = this.RowOffsets[u1 + constM];
@@ -198,7 +198,7 @@ namespace ImageFilters
                 int yOnd = (int)(R1 * Math.Sin(theta1 - angle));
 
                 // if the pixel lies outside the source image then assign the fill color
-                if (yOnd < 0 || yOnd >= this.SourceHeight || xOnd < 0 || xOnd >= this.SourceWidth)
+                if (yOnd < 0 || yOnd >= this.SourceWidth || xOnd < 0 || xOnd >= this.SourceHeight)
                 {
                     this.DestPixels[dstOffset++] = colorB;	// B				
                     this.DestPixels[dstOffset++] = colorG;	// G
@@ -209,9 +209,9 @@ namespace ImageFilters
                     // RowOffsets is indexed by xOnd and yOnd picks the pixel within it, matching
                     // the axis use of the bilinear path.
                     int sourceAddress = this.RowOffsets[xOnd] + yOnd * 3;
-                    this.DestPixels[dstOffset++] = this.Source.ScanLine[sourceAddress++];
-                    this.DestPixels[dstOffset++] = this.Source.ScanLine[sourceAddress++];
-                    this.DestPixels[dstOffset] = this.Source.ScanLine[sourceAddress];
+                    this.DestPixels[dstOffset++] = this.Source.GetPixels()[sourceAddress++];
+                    this.DestPixels[dstOffset++] = this.Source.GetPixels()[sourceAddress++];
+                    this.DestPixels[dstOffset] = this.Source.GetPixels()[sourceAddress];
                 }
             }
         }

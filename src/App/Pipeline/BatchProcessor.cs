@@ -500,14 +500,14 @@ namespace App.Pipeline
             for (int row = 0; row < blockRows; row++)
             {
                 BlockFeatureExtractor extractor = new BlockFeatureExtractor();
-                extractor.Row = row;
-                extractor.Columns = blockColumns;
+                extractor.Row(row);
+                extractor.Columns(blockColumns);
                 // Four cells of nine bins each, 36 floats per block.
-                extractor.CellLength = cellsPerBlock * 9;
-                extractor.Cells = GetNodes();
-                extractor.CellsPerRow = GetColumns();
-                extractor.Features = features;
-                extractor.RowStride = rowLength;
+                extractor.CellLength(cellsPerBlock * 9);
+                extractor.Cells(GetNodes());
+                extractor.CellsPerRow(GetColumns());
+                extractor.Features(features);
+                extractor.RowStride(rowLength);
                 tasks.Add(extractor);
             }
             RunParallel(tasks);
@@ -534,12 +534,12 @@ namespace App.Pipeline
             for (int row = 0; row < height; row++)
             {
                 DominantOrientationCalculator calculator = new DominantOrientationCalculator();
-                calculator.Orientations = orientations;
-                calculator.Row =
-                    row;
-                calculator.Height = width;
-                calculator.Cells = GetNodes();
-                calculator.Width = GetColumns();
+                calculator.Orientations(orientations);
+                calculator.Row(
+                    row);
+                calculator.Height(width);
+                calculator.Cells(GetNodes());
+                calculator.Width(GetColumns());
                 tasks.Add(calculator);
             }
             RunParallel(tasks);
@@ -582,25 +582,25 @@ namespace App.Pipeline
                     blocks[blockIndex + 3] = bottomRightCell;
                     blockIndex += 4;
                     BlockNormalizer normalizer = new BlockNormalizer();
-                    normalizer.Cells =
+                    normalizer.Cells(
                         new GridNode[]
                         {
                         topLeft,
                         topRight,
                         bottomLeft,
                         bottomRight
-                        };
-                    normalizer.Blocks = new ScoreCell[]
+                        });
+                    normalizer.Blocks(new ScoreCell[]
                         {
                         topLeftCell,
                         topRightCell,
                         bottomLeftCell,
                         bottomRightCell
-                        };
-                    normalizer.Orientations = orientations;
+                        });
+                    normalizer.Orientations(orientations);
                     // Each normalizer gets its own orientation slot, matching the block's position
                     // in row-major order.
-                    normalizer.Index = index;
+                    normalizer.Index(index);
                     index++;
                     tasks.Add(normalizer);
                 }

@@ -362,6 +362,28 @@ namespace App.Pipeline {
 			img.Dpi = (int)(img.GetInfoHeader().GetXPixelsPerMeter() / 39.37008f + 0.5f);
 			return img;
 		}
+		/// <summary>
+		/// Create a new image from a JPEG 2000 file (a raw codestream or a JP2 file). The pixels are
+		/// decoded to 8 bits a sample; a grey file gives a grey image, and the Dpi stays at 96.
+		/// </summary>
+		public static ImageSource LoadJ2k(string path) {
+			Sdcb.SimdCodecs.Jpeg2000.Jpeg2000Image j2k = Sdcb.SimdCodecs.Jpeg2000.Jpeg2000Decoder.Decode(File.ReadAllBytes(path));
+			byte[] samples = j2k.To8Bit();
+			int components = j2k.Components;
+			// One component is grey; otherwise the first three are red, green and blue.
+			int step = components < 3 ? 0 : 1;
+			ImageSource img = new ImageSource(j2k.Width, j2k.Height);
+			for (int y = 0; y < img.Height; y++) {
+				for (int x = 0; x < img.Width; x++) {
+					int s = (y * img.Width + x) * components;
+					int n = img.PixelIndex(x, y);
+					img.GetPixels()[n] = samples[s + 2 * step];
+					img.GetPixels()[n + 1] = samples[s + step];
+					img.GetPixels()[n + 2] = samples[s];
+				}
+			}
+			return img;
+		}
 		#endregion
 
 		#region " Copy Static "
@@ -1728,7 +1750,7 @@ namespace App.Pipeline {
 				j.SetDest(newImg.GetPixels());
 				j.SetDestOffset(newImg.PixelIndex(0, r));
 				j.SetHeight(Width);
-				j.SetIndexedMapper(func0);
+				j.SetMapper(func0);
 				j.SetIndexedMapper(func1);
 				t.Add(j);
 			}
@@ -1880,7 +1902,7 @@ namespace App.Pipeline {
 				j.SetSource(GetPixels());
 				j.SetDestOffset(PixelIndex(0, r));
 				j.SetPixelCount(Width);
-				j.SetContextMapper(func);
+				j.SetIndexMapper(func);
 				t.Add(j);
 			}
 			RunRowTasks(t);
@@ -1897,9 +1919,9 @@ namespace App.Pipeline {
 				j.SetDest(newImg.GetPixels());
 				j.SetStride(newImg.PixelIndex(0, r));
 				j.SetPixelCount(Width);
-				j.SetContextMapper(func0);
+				j.SetRgbMapper(func0);
 				j.SetContextMapper(func1);
-				j.SetContextMapper(func2);
+				j.SetFloatMapper(func2);
 				t.Add(j);
 			}
 			RunRowTasks(t);
@@ -2139,13 +2161,13 @@ namespace App.Pipeline {
 					cid[x] = block;
 				}
 				CellVoteAccumulator a = new CellVoteAccumulator();
-				a.Cells = cid;
-				a.Values = angles;
-				a.Weights = cellMagnitudes;
-				a.BlockSize = blockConst;
-				a.Stride = Width;
+				a.Cells(cid);
+				a.Values(angles);
+				a.Weights(cellMagnitudes);
+				a.BlockSize(blockConst);
+				a.Stride(Width);
 				// Offset is the top-left pixel of block row y, counted from the top.
-				a.Offset = xoffset + (yoffset + y * blockConst) * Width;
+				a.Offset(xoffset + (yoffset + y * blockConst) * Width);
 				t.Add(a);
 			}
 			RunRowTasks(t);
@@ -3044,11 +3066,11 @@ namespace App.Pipeline {
 				j.TargetWidth = newWidth;
 				j.Scale = factorX;
 				j.WeightsX = ctl;
-				j.FractionX = scr;
-				// FractionY is the fractional part of the source y, and WeightsY is its
+				j.WeightsY = scr;
+				// FractionY is the fractional part of the source y, and FractionX is its
 				// complement.
 				j.FractionY = factorY * r - (float)Math.Truncate(factorY * r);
-				j.WeightsY = 1f - j.FractionY;
+				j.FractionX = 1f - j.FractionY;
 				j.Mode = interpolation;
 				j.KernelWeights = boxSamplingKernel;
 				j.KernelSize = sampleRange;

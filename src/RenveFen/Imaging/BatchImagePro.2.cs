@@ -696,7 +696,7 @@ namespace App.Pipeline
             {
                 // Index of the first map cell of this output row inside the full-width map.
                 var idxBlob = startX + ((y + startY) * this.width);
-                var idxOutput = output.iw(0, y);
+                var idxOutput = output.PixelIndex(0, y);
                 for (var x = 0; x < regionWidth; x++)
                 {
                     var val = fn(this.blobIdMap[idxBlob + x]);

@@ -256,6 +256,19 @@ namespace RenveFen.Imaging
         {
             ImageSource result = null;
 
+            // A bitmap file ("BM") is read by ImageSource itself, which keeps its row order and
+            // resolution; GDI+ on Linux reports no resolution for a bitmap file.
+            if (stream.CanSeek)
+            {
+                var start = stream.Position;
+                var isBitmapFile = stream.ReadByte() == 'B' && stream.ReadByte() == 'M';
+                stream.Position = start;
+                if (isBitmapFile)
+                {
+                    return ImageSource.LoadFromStream(stream);
+                }
+            }
+
             // Pixels are read through LockBits in the bitmap's native format. Only 32bppArgb and
             // 24bppRgb are accepted, and any other format throws NotSupportedException.
             using (var bitmap = new Bitmap(stream))

@@ -110,7 +110,7 @@ namespace RenveFen.Imaging {
         void Plot(int x, int y);
         void Plot(int x, int y, int colourRGB);
         void Plot(int x, int y, int r, int g, int b);
-        (int endX, int endY) PlotLine(int xStart, int yStart, float angle, int radius, int colourRGB);
+        (int x, int y) PlotLine(int xStart, int yStart, float angle, int radius, int colourRGB);
         void PlotLine(int xStart, int yStart, int xEnd, int yEnd, int colourRGB);
         double FindDeSkewAngle();
         double FindDeSkewAngle(int dpi);
@@ -127,9 +127,9 @@ namespace RenveFen.Imaging {
         IBitmapImage ForEachIPixel(Func<int, int, int, int[], int> func, int nonPixelValue);
         IBitmapImage ForEachIPixel(Func<int, int[], int> func, int nonPixelValue);
         IBitmapImage ForEachGsPixel(Func<int, int, int, int[], int> func, int nonPixelValue);
-        void ForEachRgbPixel(Func<int, int, System.ValueTuple<int, int, int>> func);
-        IBitmapImage ForEachRgbPixel(Func<int, int, int, System.ValueTuple<int, int, int>> func);
-        IBitmapImage ForEachRgbPixel(Func<int, int, int, System.ValueTuple<float, float, float>> func);
+        void ForEachRgbPixel(Func<int, int, (int r, int g, int b)> func);
+        IBitmapImage ForEachRgbPixel(Func<int, int, int, (int r, int g, int b)> func);
+        IBitmapImage ForEachRgbPixel(Func<int, int, int, (float r, float g, float b)> func);
 
 
         void GRectFill(int xStart, int yStart, int width, int height, int colourRGB);
@@ -137,11 +137,11 @@ namespace RenveFen.Imaging {
         void GPlot(int x, int y, int colourRGB);
         void GPlot(int x, int y, int r, int g, int b);
         void GPlotLine(int xStart, int yStart, int xEnd, int yEnd, int colourRGB);
-        (int endX, int endY) GPlotLine(int xStart, int yStart, float angle, int radius, int colourRGB);
-        IBitmapImage ForEachRgbPixel(Func<int, int, int, int, int, System.ValueTuple<int, int, int>> func);
-        ValueTuple<int, int, int, int> GetBlocksRegion(int blockSize);
+        (int x, int y) GPlotLine(int xStart, int yStart, float angle, int radius, int colourRGB);
+        IBitmapImage ForEachRgbPixel(Func<int, int, int, int, int, (int r, int g, int b)> func);
+        (int x, int y, int width, int height) GetBlocksRegion(int blockSize);
         void RectFill(int xStart, int yStart, int width, int height, int colourRGB);
-        System.ValueTuple<float[], int, int> BuildNormalizedHog();
-        System.ValueTuple<(float dx, float dy)[], int, int> GetHogDominantGradients();
+        (float[] normalizedHogData, int displayCellRows, int displayCellCols) BuildNormalizedHog();
+        ((float orientation, float gradient)[] dominantGradients, int displayCellRows, int displayCellCols) GetHogDominantGradients();
     }
 }
