@@ -448,10 +448,10 @@ namespace ImageFilters
             int halfHeight = GetKernelHeight() / 2;
             for (int column = 0; column < GetRowCount(); column++)
             {
-                // left equals column, so output column c reads input columns c .. c+2·halfWidth.
-                // The input must therefore carry halfWidth extra columns on each side, and the
-                // window is never clipped.
-                int center = column + halfWidth;
+                // The input carries (InputStride − RowCount)/2 extra columns on each side, so output
+                // column c is centred on input column c + that padding, whatever the kernel's width,
+                // and the window is never clipped.
+                int center = column + (GetInputStride() - GetRowCount()) / 2;
                 int left = center - halfWidth;
                 int right = center + halfWidth;
                 // KernelCenterY names the input row the kernel is centred on. Rows

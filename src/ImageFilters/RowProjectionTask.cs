@@ -5,14 +5,15 @@ namespace ImageFilters
 {
 	/// <summary>
 	/// For one row of a padded intensity buffer (one pixel of border), adds into the shared
-	/// Buckets: for each lit pixel, every bucket whose slope keeps a line from that pixel on lit
-	/// pixels for LineLength pixels to the right. Bucket b stands for a slope of (b − 21)/3
-	/// degrees, a positive slope rising to the right. Counts are merged under a lock, so rows can
-	/// run in parallel.
+	/// Buckets how far lines from each lit pixel stay on lit pixels. Bucket b stands for a slope of
+	/// (b − 21)/3 degrees, a positive slope rising to the right; for each lit pixel it gains the
+	/// intensity (in whole pixels of 255) along LineLength pixels of its line to the right, read
+	/// between the two rows the line passes, so the slope that best follows the lit strokes gains
+	/// most. Counts are merged under a lock, so rows can run in parallel.
 	/// </summary>
 	internal sealed class RowProjectionTask : IRunnable
 	{
-		private const int LineLength = 24;
+		private const int LineLength = 64;
 		private int row;
 		private byte[] buffer;
 		private int stride;
@@ -53,25 +54,29 @@ namespace ImageFilters
 		public void Run()
 		{
 			uint[] counts = new uint[buckets.Length];
-			int centre = buckets.Length / 2;
-			for (int x = 0; x + LineLength < width; x++)
+			double[] slopes = new double[buckets.Length];
+			for (int b = 0; b < slopes.Length; b++)
 			{
-				if (!IsLit(x, row))
+				slopes[b] = Math.Tan((b - buckets.Length / 2) / 3.0 * Math.PI / 180.0);
+			}
+			for (int x = 0; x < width; x++)
+			{
+				if (IntensityAt(x, row) <= 127)
 				{
 					continue;
 				}
-				for (int b = 0; b < buckets.Length; b++)
+				for (int b = 0; b < slopes.Length; b++)
 				{
-					double slope = Math.Tan((b - centre) / 3.0 * Math.PI / 180.0);
-					int k = 1;
-					while (k <= LineLength && IsLit(x + k, row - (int)Math.Round(k * slope)))
+					double lit = 0;
+					for (int k = 1; k <= LineLength && x + k < width; k++)
 					{
-						k++;
+						// Each of the two rows the line passes between counts by how near it passes.
+						double y = row - k * slopes[b];
+						int top = (int)Math.Floor(y);
+						double fraction = y - top;
+						lit += (1 - fraction) * IntensityAt(x + k, top) + fraction * IntensityAt(x + k, top + 1);
 					}
-					if (k > LineLength)
-					{
-						counts[b]++;
-					}
+					counts[b] += (uint)(lit / 255);
 				}
 			}
 			lock (buckets.SyncRoot)
@@ -83,9 +88,9 @@ namespace ImageFilters
 			}
 		}
 
-		private bool IsLit(int x, int y)
+		private int IntensityAt(int x, int y)
 		{
-			return y >= 0 && y < height && buffer[(y + 1) * stride + x + 1] > 127;
+			return y >= 0 && y < height ? buffer[(y + 1) * stride + x + 1] : 0;
 		}
 	}
 }

@@ -746,7 +746,7 @@ namespace App.Pipeline {
 			ImageSource irregularBitmap = diffImage as ImageSource;
 			if (irregularBitmap == null) throw new NotSupportedException(StringTable.GetString096());
 			if (Width != irregularBitmap.Width || Height != irregularBitmap.Height) throw new InvalidOperationException(StringTable.GetString097());
-			if (brightnessScale < 0 && brightnessScale > 3)
+			if (brightnessScale < 0 || brightnessScale > 3)
 				throw new ArgumentOutOfRangeException(StringTable.GetString094());
 			ImageSource newImg = CreateBlankFrom(this);
 
@@ -826,7 +826,7 @@ namespace App.Pipeline {
 		/// Create a new bitmap with each pixels brightness increased or decreased by the given amount
 		/// </summary>
 		public IBitmapImage ChangeBrightness(float brightnessScale) {
-			if (brightnessScale < 0f && brightnessScale > 3f) throw new ArgumentOutOfRangeException(StringTable.GetString094());
+			if (brightnessScale < 0f || brightnessScale > 3f) throw new ArgumentOutOfRangeException(StringTable.GetString094());
 			return ForEachIPixel(i => i * brightnessScale);
 		}
 
@@ -1048,7 +1048,7 @@ namespace App.Pipeline {
 		}
 
 		private void DrawLine(int xStart, int yStart, int xEnd, int yEnd, int colour, Action<int, int, int> plotMethod) {
-			if (xStart < 0 || xEnd < 0 || xStart > Width || xEnd > Width || yStart < 0 || yEnd < 0 || yStart > Height || yEnd > Height) {
+			if (xStart < 0 || xEnd < 0 || xStart >= Width || xEnd >= Width || yStart < 0 || yEnd < 0 || yStart >= Height || yEnd >= Height) {
 				throw new ArgumentException(StringTable.GetString103());
 			}
 			// Swaps the ends so x always increases; the loops below rely on it.
@@ -1246,10 +1246,10 @@ namespace App.Pipeline {
 			if (Height < threadCount) threadCount = 1;
 			double rowsPerThread = (double)Height / threadCount;
 			// Unlike the Range variant, each band gets only 4096 labels, and one ArrayDisjointSet
-			// sized 4096 × bands is handed to every band job. The per-band sets therefore need no
+			// sized 4096 × bands + 1 (labels start at 1) is handed to every band job. The per-band sets therefore need no
 			// merge step afterwards.
 			const int maxBlobsPerThread = 4096;
-			ArrayDisjointSet finaler = new ArrayDisjointSet(maxBlobsPerThread * threadCount);
+			ArrayDisjointSet finaler = new ArrayDisjointSet(maxBlobsPerThread * threadCount + 1);
 			int[] ids = new int[Width * Height];
 
 			List<IRunnable> t = new List<IRunnable>(threadCount);
@@ -1807,6 +1807,7 @@ namespace App.Pipeline {
 		/// <param name="func"></param>
 		public void ForEachGsPixel(Func<int, int, int> func) {
 			if (func == null) throw new ArgumentNullException(StringTable.GetString107());
+			ClearPaddedCache();
 
 			List<IRunnable> l = new List<IRunnable>(Height);
 			for (int i = 0; i < Height; i++) {
@@ -1894,6 +1895,7 @@ namespace App.Pipeline {
 		}
 		public void ForEachRgbPixel(Func<int, int, (int r, int g, int b)> func) {
 			if (func == null) throw new ArgumentNullException(StringTable.GetString107());
+			ClearPaddedCache();
 
 			List<IRunnable> t = new List<IRunnable>(Height);
 			for (int r = 0; r < Height; r++) {
@@ -2387,10 +2389,10 @@ namespace App.Pipeline {
 		}
 
 		public void Paste(IBitmapImage pasteSourceImg, int sourceX, int sourceY, int sourceWidth, int sourceHeight, int destX, int destY, float opacity) {
-			PasteCore(pasteSourceImg, 0, 0, pasteSourceImg.Width, pasteSourceImg.Height, destX, destY, opacity, false, 0, 1f);
+			PasteCore(pasteSourceImg, sourceX, sourceY, sourceWidth, sourceHeight, destX, destY, opacity, false, 0, 1f);
 		}
 		public void Paste(IBitmapImage pasteSourceImg, int sourceX, int sourceY, int sourceWidth, int sourceHeight, int destX, int destY, float opacity, int transparentColour, float matchAccuracy) {
-			PasteCore(pasteSourceImg, 0, 0, pasteSourceImg.Width, pasteSourceImg.Height, destX, destY, opacity, true, transparentColour, matchAccuracy);
+			PasteCore(pasteSourceImg, sourceX, sourceY, sourceWidth, sourceHeight, destX, destY, opacity, true, transparentColour, matchAccuracy);
 		}
 
 		private void PasteCore(IBitmapImage pasteSourceImg, int sourceX, int sourceY, int sourceWidth, int sourceHeight, int destX, int destY, float opacity, bool blackIsTransparent, int transparentColour, float matchAccuracy) {
@@ -2398,8 +2400,8 @@ namespace App.Pipeline {
 			if (pasteSourceImg == null) throw new ArgumentNullException(StringTable.GetString123());
 			if (!(pasteSourceImg is ImageSource pastePix)) throw new NotSupportedException(StringTable.GetString124());
 			if (opacity < 0f || opacity > 1f) throw new ArgumentOutOfRangeException(StringTable.GetString125());
-			// Opacity is scaled to 0..255: 0.5 gives 127.5 + 0.5, so 128.
-			var intensityForOpacity = (int)(opacity * 255 + 0.5);
+			// Opacity is scaled to AlphaCompositor's 0..256, where 256 copies the source: 0.5 gives 128.
+			var intensityForOpacity = (int)(opacity * 256 + 0.5);
 			if (sourceX >= pastePix.Width || sourceX + sourceWidth < 0) throw new ArgumentOutOfRangeException(StringTable.GetString126());
 			if (sourceY >= pastePix.Height || sourceY + sourceHeight < 0) throw new ArgumentOutOfRangeException(StringTable.GetString127());
 			if (matchAccuracy < 0f || matchAccuracy > 1f) throw new ArgumentOutOfRangeException(StringTable.GetString120());
@@ -2418,11 +2420,11 @@ namespace App.Pipeline {
 			if (destY >= Height || destY + sourceHeight < 0) throw new ArgumentOutOfRangeException(StringTable.GetString129());
 
 			// The destination is clipped the same way: destX 90 with width 20 in a 100-wide image
-			// leaves width 10.
+			// leaves width 10. A negative start also moves the source start past the overhang.
 			if (destX + sourceWidth >= Width) sourceWidth = Width - destX;
-			if (destX < 0) sourceWidth = destX + sourceWidth;
+			if (destX < 0) { sourceWidth = destX + sourceWidth; sourceX -= destX; }
 			if (destY + sourceHeight >= Height) sourceHeight = Height - destY;
-			if (destY < 0) sourceHeight = destY + sourceHeight;
+			if (destY < 0) { sourceHeight = destY + sourceHeight; sourceY -= destY; }
 			destX = MathUtil.Clamp(destX, 0, Width);
 			destY = MathUtil.Clamp(destY, 0, Height);
 
@@ -2470,7 +2472,7 @@ namespace App.Pipeline {
 		/// </summary>
 		public IBitmapImage Copy() {
 			IBitmapImage ci = Crop(0, 0, Width, Height);
-			if (ci.MetaData != null) ci.MetaData = new Dictionary<int, ImgPropertyItem>(ci.MetaData); //keep old metadata
+			if (MetaData != null) ci.MetaData = new Dictionary<int, ImgPropertyItem>(MetaData); //keep old metadata
 			return ci;
 		}
 		public IBitmapImage Crop(int startX, int startY, int width, int height) {
@@ -2795,14 +2797,14 @@ namespace App.Pipeline {
 		/// <param name="colours"></param>
 		/// <returns></returns>
 		public IBitmapImage ThresholdColour(int[] colours) {
-			// Between 2 and 32 colours. In these int colours, red comes from the low byte.
+			// Between 2 and 32 colours. These int colours are 0xRRGGBB, as ColourCodeAt gives them.
 			if (colours.Length < 2 || colours.Length > 32) throw new ArgumentException(StringTable.GetString138());
 
 			var clrList = new (int red, int green, int blue)[colours.Length];
 			for (int i = 0; i < colours.Length; i++) {
-				clrList[i].red = colours[i] & 0xff;
+				clrList[i].red = (colours[i] & 0xff0000) >> 16;
 				clrList[i].green = (colours[i] & 0xff00) >> 8;
-				clrList[i].blue = (colours[i] & 0xff0000) >> 16;
+				clrList[i].blue = colours[i] & 0xff;
 			}
 			return ThresholdColour(clrList);
 		}
@@ -2882,11 +2884,11 @@ namespace App.Pipeline {
 		public IBitmapImage ThresholdColour(int[] colours, float matchAccuracy, int defaultColour) {
 			var rgbcols = new (int r, int g, int b)[colours.Length];
 			for (int i = 0; i < colours.Length; i++) {
-				rgbcols[i].r = colours[i] & 0xff;
+				rgbcols[i].r = (colours[i] & 0xff0000) >> 16;
 				rgbcols[i].g = (colours[i] & 0xff00) >> 8;
-				rgbcols[i].b = (colours[i] & 0xff0000) >> 16;
+				rgbcols[i].b = colours[i] & 0xff;
 			}
-			var defaultColourRgb = (defaultColour & 0xff, (defaultColour & 0xff00) >> 8, (defaultColour & 0xff0000) >> 16);
+			var defaultColourRgb = ((defaultColour & 0xff0000) >> 16, (defaultColour & 0xff00) >> 8, defaultColour & 0xff);
 			return ThresholdColour(rgbcols, matchAccuracy, defaultColourRgb);
 		}
 

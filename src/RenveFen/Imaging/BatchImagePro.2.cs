@@ -141,13 +141,14 @@ namespace App.Pipeline
         }
 
         /// <summary>
-        /// Returns the first bin at which the running total reaches half the count. For example,
-        /// counts 1,1,1,1 give a mid of 2, which is reached at bin 1.
+        /// Returns the first bin at which the running total reaches half the count, rounded up.
+        /// For example, counts 1,1,1,1 give a mid of 2, which is reached at bin 1, and a single
+        /// count at bin 200 gives a mid of 1, reached at bin 200.
         /// </summary>
         public int   Median()
         {
             var median      = 0;
-            long mid        = Count() / 2;
+            long mid        = (Count() + 1) / 2;
 
             uint totalSoFar = 0;
             for (var i = 0; i < Data.Length; i++)

@@ -229,13 +229,9 @@ namespace RenveFen.Imaging
                 filepath.ToLower().EndsWith(".jpeg") ||
                 filepath.ToLower().EndsWith(".png"))
             {
-                // The stream is closed when Load(Stream) returns. This works because that overload
-                // copies the pixels out before it returns.
-                using (Stream stream = new FileStream(
-                    filepath, FileMode.Open, FileAccess.Read, FileShare.Read))
-                {
-                    return Load(stream);
-                }
+                // GDI+ opens the file itself, because on Linux it reads EXIF items only from a
+                // file; the file is closed once the pixels are copied out.
+                return Load(new Bitmap(filepath));
             }
             else if (filepath.ToLower().EndsWith(".j2k"))
             {
@@ -254,8 +250,6 @@ namespace RenveFen.Imaging
         /// <returns>image object</returns>
         public static IBitmapImage Load(Stream stream)
         {
-            ImageSource result = null;
-
             // A bitmap file ("BM") is read by ImageSource itself, which keeps its row order and
             // resolution; GDI+ on Linux reports no resolution for a bitmap file.
             if (stream.CanSeek)
@@ -268,10 +262,19 @@ namespace RenveFen.Imaging
                     return ImageSource.LoadFromStream(stream);
                 }
             }
+            return Load(new Bitmap(stream));
+        }
+
+        /// <summary>
+        /// Copies the pixels, resolution and metadata out of a GDI+ bitmap, which it disposes.
+        /// </summary>
+        private static IBitmapImage Load(Bitmap image)
+        {
+            ImageSource result = null;
 
             // Pixels are read through LockBits in the bitmap's native format. Only 32bppArgb and
             // 24bppRgb are accepted, and any other format throws NotSupportedException.
-            using (var bitmap = new Bitmap(stream))
+            using (var bitmap = image)
             {
                 BitmapData bd = null;
                 try
@@ -366,6 +369,12 @@ namespace RenveFen.Imaging
                         {
                             result.Dpi = (int)(result.MetaData[282].
                                 GetUInt32PairArray()[0].Item1);
+                        }
+                        // GDI+ on Linux reports 0 for a file that states no resolution at all;
+                        // such an image keeps ImageSource's default of 96, or it cannot be saved.
+                        if (result.Dpi == 0)
+                        {
+                            result.Dpi = 96;
                         }
                     }
                     #endregion 24 bbp Reader
@@ -644,7 +653,7 @@ namespace RenveFen.Imaging
             #endregion get image size
 
             ImageSource textImage;
-            using (var bitmap = new Bitmap(width, height, PixelFormat.Format32bppArgb))
+            using (var bitmap = new Bitmap(width, height, PixelFormat.Format24bppRgb))
             {
                 // turns on anti aliasing
                 using (var gfx = Graphics.FromImage(bitmap))
@@ -667,7 +676,7 @@ namespace RenveFen.Imaging
                         var imageData = new byte[rawWidth];
                         Marshal.Copy(pNative, imageData, 0, rawWidth);
 
-                        // The canvas is 32bppArgb, but these raw bytes are passed to the same
+                        // The canvas is 24bppRgb, so these raw bytes have the layout of the
                         // constructor that the 24bpp loader uses.
                         textImage = new ImageSource(imageData,
                             bitmap.Width, bitmap.Height, bd.Stride >= 0,
