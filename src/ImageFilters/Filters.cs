@@ -154,13 +154,12 @@ namespace ImageFilters
                 float dx = ((float)column - CenterX) / (float)Scale;
                 float dy = ((float)currentRow - CenterY) / (float)Scale;
                 float radius = (float)System.Math.Sqrt((double)(dx * dx + dy * dy));
-                // distorted = (Cubic·r² + Linear)·r. With Cubic 0 and Linear 1 this equals r, so
-                // the mapping is the identity.
-                float distorted = (Cubic * radius * radius + Linear) * radius;
-                // factor reduces to 1 / |Cubic·r² + Linear|. With Cubic 0 and Linear 0.5 it is 2,
-                // so a pixel 10 px from the centre samples 20 px out. Abs keeps the sample on the
-                // same side of the centre when the polynomial turns negative.
-                float factor = (float)System.Math.Abs(radius / distorted);
+                // The distorted radius is (Cubic·r² + Linear)·r, so the factor r / distorted is
+                // 1 / |Cubic·r² + Linear|, taken in that form so the centre (r = 0) maps to itself.
+                // With Cubic 0 and Linear 1 the mapping is the identity; with Linear 0.5 the factor
+                // is 2, so a pixel 10 px from the centre samples 20 px out. Abs keeps the sample on
+                // the same side of the centre when the polynomial turns negative.
+                float factor = (float)System.Math.Abs(1f / (Cubic * radius * radius + Linear));
                 float sourceX = CenterX + dx * factor * (float)Scale;
                 float sourceY = CenterY + dy * factor * (float)Scale;
                 // At the last column or row the step is 0, so the "right" or "lower" neighbour is
@@ -228,8 +227,7 @@ namespace ImageFilters
                 float dx = ((float)column - CenterX) / (float)Scale;
                 float dy = ((float)currentRow - CenterY) / (float)Scale;
                 float radius = (float)System.Math.Sqrt((double)(dx * dx + dy * dy));
-                float distorted = (Cubic * radius * radius + Linear) * radius;
-                float factor = (float)System.Math.Abs(radius / distorted);
+                float factor = (float)System.Math.Abs(1f / (Cubic * radius * radius + Linear));
                 float sourceX = CenterX + dx * factor * (float)Scale;
                 float sourceY = CenterY + dy * factor * (float)Scale;
                 // Adding 0.5 before truncating rounds to the nearest pixel for non-negative

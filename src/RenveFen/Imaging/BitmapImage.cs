@@ -677,10 +677,11 @@ namespace RenveFen.Imaging
                         Marshal.Copy(pNative, imageData, 0, rawWidth);
 
                         // The canvas is 24bppRgb, so these raw bytes have the layout of the
-                        // constructor that the 24bpp loader uses.
+                        // constructor that the 24bpp loader uses. GDI+ on Linux gives a new
+                        // canvas no resolution, and the image then keeps the default of 96.
                         textImage = new ImageSource(imageData,
                             bitmap.Width, bitmap.Height, bd.Stride >= 0,
-                            (int)bitmap.HorizontalResolution);
+                            bitmap.HorizontalResolution > 0 ? (int)bitmap.HorizontalResolution : 96);
                     }
                     finally
                     {
