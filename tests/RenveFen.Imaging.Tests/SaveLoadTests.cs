@@ -53,6 +53,23 @@ namespace RenveFen.Imaging.Tests
         }
 
         [Fact]
+        public void LoadReadsImagesWithAnAlphaChannelAndDropsIt()
+        {
+            var argb = new System.Drawing.Bitmap(3, 2, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            argb.SetPixel(0, 0, System.Drawing.Color.FromArgb(128, 255, 0, 0));
+            argb.SetPixel(2, 1, System.Drawing.Color.FromArgb(255, 10, 20, 30));
+            var png = new MemoryStream();
+            argb.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+            png.Position = 0;
+
+            var loaded = BitmapImage.Load(png);
+            Assert.Equal((3, 2), (loaded.Width, loaded.Height));
+            Assert.Equal((255, 0, 0), loaded.ColourAt(0, 0));
+            Assert.Equal((10, 20, 30), loaded.ColourAt(2, 1));
+            Assert.Equal((0, 0, 0), loaded.ColourAt(1, 0));
+        }
+
+        [Fact]
         public void LoadFromPathTakesJpegAndPngFilesAndRefusesOtherTypes()
         {
             var dir = Directory.CreateTempSubdirectory().FullName;
