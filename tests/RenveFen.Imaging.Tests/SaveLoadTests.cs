@@ -96,8 +96,16 @@ namespace RenveFen.Imaging.Tests
         }
 
         [Fact]
-        public void SaveJpegChecksItsArguments()
+        public void SaveJpegHandsTheQualityToTheEncoderAndChecksItsArguments()
         {
+            var noise = BitmapImage.Create(16, 16);
+            noise.ForEachRgbPixel((x, y) => ((x * 97 + y * 31) * 13 % 256, x * y * 53 % 256, (x * 71 ^ y * 29) % 256));
+            var low = new MemoryStream();
+            var high = new MemoryStream();
+            noise.SaveJpeg(low, 10);
+            noise.SaveJpeg(high, 95);
+            Assert.True(low.Length < high.Length);
+
             var image = TwoToneImage();
             Assert.Throws<ArgumentOutOfRangeException>(() => image.SaveJpeg(new MemoryStream(), 101));
             Assert.Throws<ArgumentNullException>(() => image.SaveJpeg((Stream)null, 50));

@@ -1246,8 +1246,8 @@ namespace App.Pipeline {
 			if (Height < threadCount) threadCount = 1;
 			double rowsPerThread = (double)Height / threadCount;
 			// Unlike the Range variant, each band gets only 4096 labels, and one ArrayDisjointSet
-			// sized 4096 × bands + 1 (labels start at 1) is handed to every band job. The per-band sets therefore need no
-			// merge step afterwards.
+			// sized 4096 × bands + 1 (labels start at 1) is handed to every band job. The per-band
+			// sets therefore need no merge step afterwards.
 			const int maxBlobsPerThread = 4096;
 			ArrayDisjointSet finaler = new ArrayDisjointSet(maxBlobsPerThread * threadCount + 1);
 			int[] ids = new int[Width * Height];
