@@ -707,8 +707,8 @@ namespace ImageFilters
                 int bottom = GetCenterY() + halfHeight >= GetHeight() ? GetHeight() - 1 : GetCenterY() + halfHeight;
                 int lowest = int.MaxValue;
                 bool found = false;
-                int bestY = 0;
-                int bestX = 0;
+                int bestY = GetCenterY();
+                int bestX = column;
 
                 for (int y = top; y <= bottom; y++)
                 {
@@ -725,8 +725,7 @@ namespace ImageFilters
                         if (weight != 0)
                         {
                             // The first masked cell is recorded even before scoring. If no mask
-                            // cell in the window is nonzero, bestX and bestY stay 0 and the pixel
-                            // at (0,0) is copied.
+                            // cell in the window is nonzero, the pixel keeps its own colour.
                             if (!found)
                             {
                                 found = true;

@@ -96,6 +96,11 @@ namespace RenveFen.Imaging.Tests
             Assert.Equal(new[] { 0, 0, 200, 0, 0 }, Greys(line.Dilate(MorphologyKernelType.Size3x1, new[] { 1, 1, 1 }).Erode(MorphologyKernelType.Size3x1, new[] { 1, 1, 1 }))[5..10]);
             Assert.All(Greys(line.Erode()), g => Assert.Equal(0, g));
 
+            // Looking only to the right, the last column has no masked cell and keeps its level.
+            var rightOnly = new[] { 0, 0, 1 };
+            Assert.Equal(new[] { 20, 30, 30 }, Greys(FromGreys(3, 1, 10, 20, 30).Erode(MorphologyKernelType.Size3x1, rightOnly)));
+            Assert.Equal(new[] { 20, 10, 10 }, Greys(FromGreys(3, 1, 30, 20, 10).Dilate(MorphologyKernelType.Size3x1, rightOnly)));
+
             Assert.Throws<ArgumentException>(() => line.Dilate(MorphologyKernelType.Size3x3, new[] { 1, 1, 1 }));
             Assert.Throws<ArgumentNullException>(() => line.Erode(MorphologyKernelType.Size3x3, null));
         }
