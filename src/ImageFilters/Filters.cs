@@ -1048,9 +1048,8 @@ namespace ImageFilters
                 }
                 else
                 {
-                    // A run is recorded only when a dark pixel ends it. A run still open at the
-                    // end of the row is not counted. Run lengths must be smaller than the
-                    // histogram length.
+                    // A run is recorded when a dark pixel or the end of the row ends it, so the
+                    // histogram must be longer than the row.
                     if (runLength > 0)
                     {
                         local[runLength]++;
@@ -1058,6 +1057,10 @@ namespace ImageFilters
 
                     runLength = 0;
                 }
+            }
+            if (runLength > 0)
+            {
+                local[runLength]++;
             }
 
             // Locking on the array's SyncRoot serialises merges from every instance that shares

@@ -102,6 +102,14 @@ namespace RenveFen.Imaging.Tests
             Assert.InRange(page.Rotate(3, Interpolation.Bilinear).FindDeSkewAngle(), -4d, -2d);
             Assert.InRange(page.Rotate(-2, Interpolation.Bilinear).FindDeSkewAngle(150), 1d, 3d);
             Assert.Throws<ArgumentOutOfRangeException>(() => page.FindDeSkewAngle(40));
+
+            // Runs that reach the right edge count towards the orientation the angle is read in.
+            var stripes = BitmapImage.Create(400, 200);
+            for (var y = 10; y < 190; y += 30)
+            {
+                stripes.RectFill(0, y, 400, 6, 0xffffff);
+            }
+            Assert.Equal(-3d, stripes.Rotate(3, Interpolation.Bilinear).FindDeSkewAngle());
         }
 
         [Fact]

@@ -202,9 +202,7 @@ namespace App.Pipeline
                     for (int k = 0; k < point.GetBins().Length; k++)
                     {
                         UInt32 value = point.GetBins()[k];
-                        // The product is computed in UInt32 and wraps around for bin counts above
-                        // 65535.
-                        vector += value * value;
+                        vector += (Single)value * value;
                     }
                 }
 

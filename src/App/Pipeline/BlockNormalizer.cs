@@ -115,8 +115,7 @@ namespace App.Pipeline
                 for (int i = 0; i < this.Cells()[h].GetBins().Length; i++)
                 {
                     UInt32 value = this.Cells()[h].GetBins()[i];
-                    // The square is computed in UInt32 and wraps around for counts above 65535.
-                    vector += value * value;
+                    vector += (Single)value * value;
                 }
             }
             int directionIndex = 0;

@@ -161,9 +161,7 @@ namespace App.Pipeline
                     for (int k = 0; k < point.GetBins().Length; k++)
                     {
                         UInt32 value = point.GetBins()[k];
-                        // Value × value is computed in UInt32 and wraps around for bin counts
-                        // above 65535, before the result is widened into the float sum.
-                        vector += value * value;
+                        vector += (Single)value * value;
                     }
                 }
                 int directionIndex = 0;

@@ -332,7 +332,7 @@ namespace App.Pipeline {
 			ImageSource img = new ImageSource();
 
 			byte[] buffer = new byte[54];
-			stream.Read(buffer, 0, 54);
+			stream.ReadAtLeast(buffer, 54, false);
 			img.SetFileHeader(new BitmapFileHeader(buffer));
 			img.SetInfoHeader(new BitmapInfoHeader(buffer));
 			// Dimensions are checked before the pixel buffer is allocated, so an oversized header
@@ -354,7 +354,7 @@ namespace App.Pipeline {
 				}
 				img.GetFileHeader().SetPixelDataOffset(54u);
 			}
-			stream.Read(img.GetPixels(), 0, img.Height * img.GetInfoHeader().GetStride());
+			stream.ReadAtLeast(img.GetPixels(), img.Height * img.GetInfoHeader().GetStride(), false);
 			// Signature and bit depth are checked only after the pixels are read, so a file that
 			// is not 24-bit throws here.
 			ValidateHeaders(img.GetFileHeader(), img.GetInfoHeader());
@@ -2628,7 +2628,7 @@ namespace App.Pipeline {
 		/// Sums the pixel intensities of each column and returns the intensity-weighted mean column, used by the deskew algorithm.
 		/// </summary>
 		private int GetHorizontalMean() {
-			int[] hist = new int[Width];
+			int[] hist = new int[Width + 1];
 			List<IRunnable> t = new List<IRunnable>(Height);
 			for (int r = 0; r < Height; r++) {
 				RunLengthHistogram j = new RunLengthHistogram();

@@ -234,31 +234,36 @@ namespace RenveFen.Imaging {
             var propertyFiles = new System.Collections.Generic.List<PropertyFile>();
             var currentDir = string.Empty;
             var fileNumber = 1;
-            foreach (string filePath in filePaths) {
-                if (Cancelled) {
-                    break;
+            // A refused path throws, and the stages are still completed and the queues disposed.
+            try {
+                foreach (string filePath in filePaths) {
+                    if (Cancelled) {
+                        break;
+                    }
+                    var dirName = Path.GetDirectoryName(filePath).TrimEnd('\\', '/');
+                    var dirPath = $"{dirName}{Path.DirectorySeparatorChar}";
+                    if (!string.IsNullOrEmpty(propertiesFilename) && (currentDir.ToLower() != dirPath.ToLower())) {
+                        currentDir = dirPath;
+                        propertyFiles = LoadPropertyFiles(propertyFiles, dirPath, propertiesFilename);
+                    }
+                    workflow.Push<LoadImageArgs>(new LoadImageArgs(new ImageFileInfo(totalFiles, fileNumber++, filePath, basePath), propertyFiles));
                 }
-                var dirName = Path.GetDirectoryName(filePath).TrimEnd('\\', '/');
-                var dirPath = $"{dirName}{Path.DirectorySeparatorChar}";
-                if (!string.IsNullOrEmpty(propertiesFilename) && (currentDir.ToLower() != dirPath.ToLower())) {
-                    currentDir = dirPath;
-                    propertyFiles = LoadPropertyFiles(propertyFiles, dirPath, propertiesFilename);
-                }
-                workflow.Push<LoadImageArgs>(new LoadImageArgs(new ImageFileInfo(totalFiles, fileNumber++, filePath, basePath), propertyFiles));
             }
-            workflow.CompleteByGroup();
-            storeStage.RemoveItemChangedHandler(new EventHandler<ItemBatch<StoreImageArgs>>(this.OnStoreImage));
-            processStage.RemovePairChangedHandler(new EventHandler<PipelineBatch<ProcessImageArgs, StoreImageArgs>>(this.OnProcessImage));
-            loadStage.RemovePairChangedHandler(new EventHandler<PipelineBatch<LoadImageArgs, ProcessImageArgs>>(this.OnLoadImage));
-            this._progressPipeline.CompleteByGroup();
-            progressStage.RemoveItemChangedHandler(new EventHandler<ItemBatch<ProgressArgs>>(this.OnProgressItem));
-            this._errorPipeline.CompleteByGroup();
-            errorStage.RemoveItemChangedHandler(new EventHandler<ItemBatch<ErrorArgs>>(this.OnErrorItem));
-            this._loadQueue?.Dispose();
-            this._processQueue?.Dispose();
-            this._storeQueue?.Dispose();
-            this._progressQueue?.Dispose();
-            this._errorQueue?.Dispose();
+            finally {
+                workflow.CompleteByGroup();
+                storeStage.RemoveItemChangedHandler(new EventHandler<ItemBatch<StoreImageArgs>>(this.OnStoreImage));
+                processStage.RemovePairChangedHandler(new EventHandler<PipelineBatch<ProcessImageArgs, StoreImageArgs>>(this.OnProcessImage));
+                loadStage.RemovePairChangedHandler(new EventHandler<PipelineBatch<LoadImageArgs, ProcessImageArgs>>(this.OnLoadImage));
+                this._progressPipeline.CompleteByGroup();
+                progressStage.RemoveItemChangedHandler(new EventHandler<ItemBatch<ProgressArgs>>(this.OnProgressItem));
+                this._errorPipeline.CompleteByGroup();
+                errorStage.RemoveItemChangedHandler(new EventHandler<ItemBatch<ErrorArgs>>(this.OnErrorItem));
+                this._loadQueue?.Dispose();
+                this._processQueue?.Dispose();
+                this._storeQueue?.Dispose();
+                this._progressQueue?.Dispose();
+                this._errorQueue?.Dispose();
+            }
         }
 
 

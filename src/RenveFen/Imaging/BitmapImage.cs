@@ -658,7 +658,7 @@ namespace RenveFen.Imaging
                 // turns on anti aliasing
                 using (var gfx = Graphics.FromImage(bitmap))
                 {
-                    var brush = new SolidBrush(
+                    using var brush = new SolidBrush(
                         Color.FromArgb((int)(0xFF000000 | (uint)backColour)));
                     gfx.FillRectangle(brush, 0, 0, bitmap.Width, bitmap.Height);
 
@@ -882,11 +882,11 @@ namespace RenveFen.Imaging
         {
             float startingX = padding;
             float startingY = padding;
-            var foreColor = new SolidBrush(
+            using var foreColor = new SolidBrush(
                 Color.FromArgb((int)(0xFF000000 | (uint)foreColour)));
             foreach (var text in texts)
             {
-                var font = new Font(fontName, fontSize, 
+                using var font = new Font(fontName, fontSize, 
                     GetFontStyle(text.Style()));
                 gfx.DrawString(text.Text().ToString(),
                     font, foreColor, startingX, startingY,
@@ -901,13 +901,13 @@ namespace RenveFen.Imaging
             Graphics gfx, IList<TextRun> texts, 
             string fontName, float fontSize)
         {
-            var strFormat = new StringFormat(StringFormat.GenericTypographic);
+            using var strFormat = new StringFormat(StringFormat.GenericTypographic);
             // Trailing spaces are measured, otherwise a run ending in a space would get no width
             // for that space.
             strFormat.FormatFlags |= StringFormatFlags.MeasureTrailingSpaces;
             foreach (var text in texts)
             {
-                var font = new Font(fontName, fontSize, 
+                using var font = new Font(fontName, fontSize, 
                     GetFontStyle(text.Style()));
                 var stringSize = gfx.MeasureString(text.Text().ToString(),
                     font, new PointF(0, 0), strFormat);
