@@ -67,7 +67,7 @@ namespace ImageFilters
                     int weight = Math.Abs((int)(centre << 3) - (int)neighbourhood) >> this.Shift;
                     // With all samples equal to v and weight 0, the result is 8v/8 = v. Clamp's
                     // bias of -3 changes that to 8v/5.
-                    uint value = (uint)(((long)neighbourhood + (long)centre * weight) / (8 + weight + centreBias));
+                    uint value = (uint)((neighbourhood + centre * weight) / (8 + weight + centreBias));
                     this.Output[target + this.OffsetOut] = (byte)value;
                     previousSum = currentSum;
                     currentSum = nextSum;
@@ -87,8 +87,8 @@ namespace ImageFilters
                     // Six samples from two columns minus the edge pixel leaves 5 neighbours. The
                     // base divisor of 8 with edgeBias -3 therefore averages 5.
                     uint sum = (uint)this.PlaneE[first + this.OffsetE] + (uint)this.PlaneD[first + this.OffsetA] + (uint)this.PlaneA[first + this.OffsetD] + (uint)this.PlaneE[second + this.OffsetE] + (uint)this.PlaneD[second + this.OffsetA] + (uint)this.PlaneA[second + this.OffsetD] - (uint)edge;
-                    int weight = Math.Abs((int)((edge << 3) - (long)sum)) >> this.Shift;
-                    uint value = (uint)(((long)sum + edge * weight) / (8 + weight + edgeBias));
+                    int weight = Math.Abs((int)((edge << 3) - sum)) >> this.Shift;
+                    uint value = (uint)((sum + edge * weight) / (8 + weight + edgeBias));
                     this.Output[target + this.OffsetOut] = (byte)value;
                 }
             }

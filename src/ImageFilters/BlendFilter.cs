@@ -91,11 +91,11 @@ namespace ImageFilters
                 int sourceIndex = this.SourceOffset + i * 3;
                 int overlayIndex = this.OverlayOffset + i * 3;
                 byte blue = this.SourcePixels[sourceIndex++];
-                int green = (int)this.SourcePixels[sourceIndex++];
-                int red = (int)this.SourcePixels[sourceIndex];
-                int newBlue = (int)blue - (int)this.OverlayPixels[overlayIndex++];
-                int newGreen = green - (int)this.OverlayPixels[overlayIndex++];
-                int newRed = red - (int)this.OverlayPixels[overlayIndex];
+                int green = this.SourcePixels[sourceIndex++];
+                int red = this.SourcePixels[sourceIndex];
+                int newBlue = blue - this.OverlayPixels[overlayIndex++];
+                int newGreen = green - this.OverlayPixels[overlayIndex++];
+                int newRed = red - this.OverlayPixels[overlayIndex];
                 // The index is reused for the destination; source and destination may differ in
                 // offset, so it is recomputed from DestOffset.
                 sourceIndex = this.DestOffset + i * 3;
@@ -112,14 +112,14 @@ namespace ImageFilters
                 int sourceIndex = this.SourceOffset + i * 3;
                 int overlayIndex = this.OverlayOffset + i * 3;
                 byte blue = this.SourcePixels[sourceIndex++];
-                int green = (int)this.SourcePixels[sourceIndex++];
-                int red = (int)this.SourcePixels[sourceIndex];
+                int green = this.SourcePixels[sourceIndex++];
+                int red = this.SourcePixels[sourceIndex];
                 // The overlay byte times Alpha is multiplied by the table entry and shifted right
                 // by 16, a fixed-point step standing for division by 255; e.g. overlay 200 at
                 // Alpha 128 should subtract about 100.
-                int newBlue = (int)blue - ((int)(this.OverlayPixels[overlayIndex++] * this.Alpha * (long)App.Pipeline.MathUtil.ReciprocalTable[255]) >> 16);
-                int newGreen = green - ((int)(this.OverlayPixels[overlayIndex++] * this.Alpha * (long)App.Pipeline.MathUtil.ReciprocalTable[255]) >> 16);
-                int newRed = red - ((int)(this.OverlayPixels[overlayIndex] * this.Alpha * (long)App.Pipeline.MathUtil.ReciprocalTable[255]) >> 16);
+                int newBlue = blue - ((int)(this.OverlayPixels[overlayIndex++] * this.Alpha * App.Pipeline.MathUtil.ReciprocalTable[255]) >> 16);
+                int newGreen = green - ((int)(this.OverlayPixels[overlayIndex++] * this.Alpha * App.Pipeline.MathUtil.ReciprocalTable[255]) >> 16);
+                int newRed = red - ((int)(this.OverlayPixels[overlayIndex] * this.Alpha * App.Pipeline.MathUtil.ReciprocalTable[255]) >> 16);
                 // Clamped below at 0 for subtraction; the upper clamp guards Alpha values outside
                 // 0..255.
                 newBlue = ((newBlue < 0) ? 0 : newBlue);

@@ -151,8 +151,8 @@ namespace ImageFilters
                 int target = GetOutputOffset() + index * 3;
                 // Offsets from the centre are divided by Scale, so Cubic and Linear act on a
                 // normalised radius rather than on pixels.
-                float dx = ((float)column - CenterX) / (float)Scale;
-                float dy = ((float)currentRow - CenterY) / (float)Scale;
+                float dx = (column - CenterX) / Scale;
+                float dy = (currentRow - CenterY) / Scale;
                 float radius = (float)System.Math.Sqrt((double)(dx * dx + dy * dy));
                 // The distorted radius is (Cubic·r² + Linear)·r, so the factor r / distorted is
                 // 1 / |Cubic·r² + Linear|, taken in that form so the centre (r = 0) maps to itself.
@@ -160,8 +160,8 @@ namespace ImageFilters
                 // is 2, so a pixel 10 px from the centre samples 20 px out. Abs keeps the sample on
                 // the same side of the centre when the polynomial turns negative.
                 float factor = (float)System.Math.Abs(1f / (Cubic * radius * radius + Linear));
-                float sourceX = CenterX + dx * factor * (float)Scale;
-                float sourceY = CenterY + dy * factor * (float)Scale;
+                float sourceX = CenterX + dx * factor * Scale;
+                float sourceY = CenterY + dy * factor * Scale;
                 // At the last column or row the step is 0, so the "right" or "lower" neighbour is
                 // the same pixel. This keeps the reads inside the image while the weights still
                 // sum to 1.
@@ -169,9 +169,9 @@ namespace ImageFilters
                 int stepY = ((int)sourceY < Height - 1) ? 1 : 0;
                 // The fraction comes from truncation toward zero. For sourceX 4.25 this gives x0 =
                 // 4, weight 0.75 on column 4 and 0.25 on column 5.
-                float fractionX = sourceX - (float)((int)sourceX);
+                float fractionX = sourceX - (int)sourceX;
                 float inverseX = 1f - fractionX;
-                float fractionY = sourceY - (float)((int)sourceY);
+                float fractionY = sourceY - (int)sourceY;
                 float inverseY = 1f - fractionY;
                 float weightTopLeft = inverseX * inverseY;
                 float weightTopRight = fractionX * inverseY;
@@ -224,12 +224,12 @@ namespace ImageFilters
             {
                 int column = index;
                 int target = GetOutputOffset() + index * 3;
-                float dx = ((float)column - CenterX) / (float)Scale;
-                float dy = ((float)currentRow - CenterY) / (float)Scale;
+                float dx = (column - CenterX) / Scale;
+                float dy = (currentRow - CenterY) / Scale;
                 float radius = (float)System.Math.Sqrt((double)(dx * dx + dy * dy));
                 float factor = (float)System.Math.Abs(1f / (Cubic * radius * radius + Linear));
-                float sourceX = CenterX + dx * factor * (float)Scale;
-                float sourceY = CenterY + dy * factor * (float)Scale;
+                float sourceX = CenterX + dx * factor * Scale;
+                float sourceY = CenterY + dy * factor * Scale;
                 // Adding 0.5 before truncating rounds to the nearest pixel for non-negative
                 // positions: 3.6 becomes 4, 3.4 becomes 3.
                 int x = (int)(sourceX + 0.5f);

@@ -47,9 +47,9 @@ namespace ImageFilters
             for (int i = 0; i < this.PixelCount; i++)
             {
                 int index = this.SourceOffset + i * 3;
-                uint blue = (uint)this.SourcePixels[index++];
-                uint green = (uint)this.SourcePixels[index++];
-                uint red = (uint)this.SourcePixels[index];
+                uint blue = this.SourcePixels[index++];
+                uint green = this.SourcePixels[index++];
+                uint red = this.SourcePixels[index];
                 // Fixed-point luma with weights 7, 38 and 19 summing to 64, so the shift by 6
                 // divides by 64 and adding 32 rounds to nearest; white gives (64*255 + 32) >> 6 =
                 // 255.

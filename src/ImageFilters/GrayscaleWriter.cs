@@ -59,9 +59,9 @@ namespace ImageFilters
             for (int i = 0; i < this.PixelCount; i++)
             {
                 int index = this.SourceOffset + i * 3;
-                uint blue = (uint)this.SourcePixels[index++];
-                uint green = (uint)this.SourcePixels[index++];
-                uint red = (uint)this.SourcePixels[index];
+                uint blue = this.SourcePixels[index++];
+                uint green = this.SourcePixels[index++];
+                uint red = this.SourcePixels[index];
                 // The result is at most 255, so it fits both a byte and a short without clamping.
                 uint gray = (7u * blue + 38u * green + 19u * red + 32u) >> 6;
                 // ByteOutput wins when both are set; with neither set the loop computes values but

@@ -81,8 +81,8 @@ namespace ImageFilters
 
                 // Rotating back by angle gives the source position; cs indexes RowOffsets and sn
                 // is the pixel within that entry, so the axes are swapped relative to the names.
-                float cs = (float)R1 * (float)Math.Cos(theta1 - angle);
-                float sn = (float)R1 * (float)Math.Sin(theta1 - angle);
+                float cs = R1 * (float)Math.Cos(theta1 - angle);
+                float sn = R1 * (float)Math.Sin(theta1 - angle);
 
                 int u1 = (int)(cs);
 

@@ -29,9 +29,9 @@ namespace ImageFilters
                 int index = this.SourceOffset + pixel * 3;
                 int maskIndex = this.MaskOffset + pixel * 3;
                 int bits = ((this.MaskPixels[maskIndex++] + this.MaskPixels[maskIndex++] + this.MaskPixels[maskIndex] > 0) ? 0 : 255);
-                byte first = (byte)((int)this.SourcePixels[index++] & bits);
-                byte second = (byte)((int)this.SourcePixels[index++] & bits);
-                byte third = (byte)((int)this.SourcePixels[index] & bits);
+                byte first = (byte)(this.SourcePixels[index++] & bits);
+                byte second = (byte)(this.SourcePixels[index++] & bits);
+                byte third = (byte)(this.SourcePixels[index] & bits);
                 index = this.DestOffset + pixel * 3;
                 this.DestPixels[index++] = first;
                 this.DestPixels[index++] = second;

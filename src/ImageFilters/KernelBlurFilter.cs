@@ -135,9 +135,9 @@ namespace ImageFilters
                         // so clipped edges still pick the matching weights.
                         int kernelIndex = (row - this.CenterRow + radius) * this.KernelSize + (column - centerColumn + radius);
                         int weight = this.Kernel[kernelIndex];
-                        blueSum += weight * (int)this.SourcePixels[rowOffset + column * 3];
-                        greenSum += weight * (int)this.SourcePixels[rowOffset + column * 3 + 1];
-                        redSum += weight * (int)this.SourcePixels[rowOffset + column * 3 + 2];
+                        blueSum += weight * this.SourcePixels[rowOffset + column * 3];
+                        greenSum += weight * this.SourcePixels[rowOffset + column * 3 + 1];
+                        redSum += weight * this.SourcePixels[rowOffset + column * 3 + 2];
                         weightSum += weight;
                     }
                 }

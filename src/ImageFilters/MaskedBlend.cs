@@ -31,9 +31,9 @@ namespace ImageFilters
                 // The sum of three bytes is at most 765, so it cannot overflow. Any non-zero
                 // channel makes the mask keep the pixel.
                 int bits = ((this.MaskPixels[maskIndex++] + this.MaskPixels[maskIndex++] + this.MaskPixels[maskIndex] > 0) ? 255 : 0);
-                byte first = (byte)((int)this.SourcePixels[index++] & bits);
-                byte second = (byte)((int)this.SourcePixels[index++] & bits);
-                byte third = (byte)((int)this.SourcePixels[index] & bits);
+                byte first = (byte)(this.SourcePixels[index++] & bits);
+                byte second = (byte)(this.SourcePixels[index++] & bits);
+                byte third = (byte)(this.SourcePixels[index] & bits);
                 index = this.DestOffset + pixel * 3;
                 this.DestPixels[index++] = first;
                 this.DestPixels[index++] = second;

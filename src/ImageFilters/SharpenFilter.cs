@@ -93,21 +93,21 @@ namespace ImageFilters
             {
                 int destIndex = this.DestOffset + i * 3;
                 int sourceIndex = this.SourceOffset + i * 3;
-                int blue = (int)this.SourcePixels[sourceIndex++];
-                int green = (int)this.SourcePixels[sourceIndex++];
-                int red = (int)this.SourcePixels[sourceIndex];
+                int blue = this.SourcePixels[sourceIndex++];
+                int green = this.SourcePixels[sourceIndex++];
+                int red = this.SourcePixels[sourceIndex];
                 byte topLeft = this.Luminance[i + this.TopRowOffset - 1];
-                int top = (int)this.Luminance[i + this.TopRowOffset];
-                int topRight = (int)this.Luminance[i + this.TopRowOffset + 1];
-                int left = (int)this.Luminance[i + this.MiddleRowOffset - 1];
-                int center = (int)this.Luminance[i + this.MiddleRowOffset];
-                int right = (int)this.Luminance[i + this.MiddleRowOffset + 1];
-                int bottomLeft = (int)this.Luminance[i + this.BottomRowOffset - 1];
-                int bottom = (int)this.Luminance[i + this.BottomRowOffset];
-                int bottomRight = (int)this.Luminance[i + this.BottomRowOffset + 1];
+                int top = this.Luminance[i + this.TopRowOffset];
+                int topRight = this.Luminance[i + this.TopRowOffset + 1];
+                int left = this.Luminance[i + this.MiddleRowOffset - 1];
+                int center = this.Luminance[i + this.MiddleRowOffset];
+                int right = this.Luminance[i + this.MiddleRowOffset + 1];
+                int bottomLeft = this.Luminance[i + this.BottomRowOffset - 1];
+                int bottom = this.Luminance[i + this.BottomRowOffset];
+                int bottomRight = this.Luminance[i + this.BottomRowOffset + 1];
                 // Nine times the centre minus the eight neighbours; a flat area gives back the
                 // centre, e.g. all 100 gives 900 - 800 = 100.
-                int sharpened = ((int)topLeft + top + topRight + left + right + bottomLeft + bottom + bottomRight) * -1 + center * 9;
+                int sharpened = (topLeft + top + topRight + left + right + bottomLeft + bottom + bottomRight) * -1 + center * 9;
                 int gain;
                 // Only brightening is applied; pixels where the kernel would darken keep their
                 // source colour unchanged.

@@ -348,7 +348,7 @@ namespace App.Pipeline {
 				long remaining = (long)img.GetFileHeader().GetPixelDataOffset() - 54;
 				buffer = new byte[(int)Math.Min(remaining, 4096L)];
 				while (remaining > 0) {
-					int read = stream.Read(buffer, 0, (int)Math.Min(remaining, (long)buffer.Length));
+					int read = stream.Read(buffer, 0, (int)Math.Min(remaining, buffer.Length));
 					if (read <= 0) break;
 					remaining -= read;
 				}
@@ -1070,7 +1070,7 @@ namespace App.Pipeline {
 					plotMethod(xStart, n, colour);
 				}
 			} else {
-				float m = (float)(yEnd - yStart) / (float)(xEnd - xStart); //Solved as m = (y1-y0)/(x1-x0), the slope of the line between the two points.
+				float m = (yEnd - yStart) / (float)(xEnd - xStart); //Solved as m = (y1-y0)/(x1-x0), the slope of the line between the two points.
 				// For slopes within ±1, one point is plotted per x and y is rounded: from (0, 0)
 				// to (10, 3) the slope is 0.3, and x = 5 gives y = 2.
 				if (m >= -1f && m <= 1f) {
@@ -1079,7 +1079,7 @@ namespace App.Pipeline {
 						plotMethod((int)x, y, colour);
 					}
 				} else {
-					float mInvert = (float)(xEnd - xStart) / (float)(yEnd - yStart);
+					float mInvert = (xEnd - xStart) / (float)(yEnd - yStart);
 					// For steep lines the loop steps through y so the line has no gaps. After the
 					// swap, a negative slope means yStart > yEnd, so that loop counts down.
 					if (m > 0) {
@@ -1625,7 +1625,7 @@ namespace App.Pipeline {
 				j.SetRowCount(Width);
 				j.SetKernelCenterY(r + widthOffset);
 				j.SetBias(Height);
-				j.SetOutputPixels((byte[])null);
+				j.SetOutputPixels(null);
 				j.SetOutputValues(pixelDataOut);
 				j.SetOutputOffset(r * Width);
 				j.SetKernel(kernel);
@@ -2032,7 +2032,7 @@ namespace App.Pipeline {
 				d = (d > 0 ? d - 1 : 0);
 				// d and i are unsigned, so d − i wraps when d < i, but the int cast recovers the
 				// signed difference. The long multiply keeps the product from overflowing.
-				n[i] = (uint)(i + (int)(d - i) * (long)strength / 100);
+				n[i] = (uint)(i + (int)(d - i) * strength / 100);
 			}
 		}
 		#endregion
@@ -2602,7 +2602,7 @@ namespace App.Pipeline {
 
 				// A peak in the outer two buckets at either end gives 0. Otherwise the result is
 				// (bucket − 21)/3: bucket 27 gives 2.0 and bucket 15 gives −2.0.
-				return (lastMaxBucket <= 1 || lastMaxBucket >= buckets.Length - 2) ? 0d : ((double)lastMaxBucket - (double)(buckets.Length / 2)) / 3d;
+				return (lastMaxBucket <= 1 || lastMaxBucket >= buckets.Length - 2) ? 0d : (lastMaxBucket - (double)(buckets.Length / 2)) / 3d;
 			}
 			return 0d;
 

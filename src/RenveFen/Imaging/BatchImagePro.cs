@@ -169,7 +169,7 @@ namespace RenveFen.Imaging {
         
         public void ForEachImage(string basePath, string destBasePath, string destSuffix, Func<ProcessImageArgs, IBitmapImage> processImgFunc) {
             var files = Directory.EnumerateFiles(basePath, StringTable.GetString011(), SearchOption.AllDirectories).Where(file => file.ToLower().EndsWith(StringTable.GetString026()) || file.ToLower().EndsWith(StringTable.GetString027()) || file.ToLower().EndsWith(StringTable.GetString029()) || file.ToLower().EndsWith(StringTable.GetString028())).ToArray();
-            RunWorkFlow((System.Collections.Generic.IEnumerable<string>)files, basePath, destBasePath, destSuffix, null, null, processImgFunc, null);
+            RunWorkFlow(files, basePath, destBasePath, destSuffix, null, null, processImgFunc, null);
         }
 
 
@@ -217,19 +217,19 @@ namespace RenveFen.Imaging {
             this._errorPipeline.StartAll();
             var workflow = new PipelineBuilder();
             var loadStage = workflow.FromCollectionPair<LoadImageArgs, ProcessImageArgs>(this._loadQueue, this._processQueue);
-            ((IDocument)loadStage).SetTitle(StringTable.GetString014());
+            loadStage.SetTitle(StringTable.GetString014());
             loadStage.AddPairChangedHandler(new EventHandler<PipelineBatch<LoadImageArgs, ProcessImageArgs>>(this.OnLoadImage));
             var processStage = workflow.FromCollectionPair<ProcessImageArgs, StoreImageArgs>(this._processQueue, this._storeQueue);
-            ((IDocument)processStage).SetTitle(StringTable.GetString015());
+            processStage.SetTitle(StringTable.GetString015());
             processStage.AddPairChangedHandler(new EventHandler<PipelineBatch<ProcessImageArgs, StoreImageArgs>>(this.OnProcessImage));
             var storeStage = workflow.FromCollection<StoreImageArgs>(this._storeQueue);
-            ((IDocument)storeStage).SetTitle(StringTable.GetString016());
+            storeStage.SetTitle(StringTable.GetString016());
             storeStage.AddItemChangedHandler(new EventHandler<ItemBatch<StoreImageArgs>>(this.OnStoreImage));
             workflow.StartAll();
             var totalFiles = 0;
             var fileCollection = filePaths as ICollection<string>;
             if (fileCollection != null) {
-                totalFiles = ((ICollection<string>)fileCollection).Count;
+                totalFiles = fileCollection.Count;
             }
             var propertyFiles = new System.Collections.Generic.List<PropertyFile>();
             var currentDir = string.Empty;
