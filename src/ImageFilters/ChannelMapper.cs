@@ -151,19 +151,13 @@ namespace ImageFilters
 		{
 			for (int i = 0; i < GetPixelCount(); i++)
 			{
-				int num = GetDestOffset() + i * 3;
+				int index = GetDestOffset() + i * 3;
 				// The result goes into source at destOffset: Item3 becomes the first byte, Item1
 				// the third. Byte casts keep the low eight bits, so 256 becomes 0.
-				ValueTuple<int, int, int> valueTuple = GetIndexMapper()(i, GetSourceOffset());
-				int item = valueTuple.Item1;
-				int item2 = valueTuple.Item2;
-				int item3 = valueTuple.Item3;
-				int num2 = item;
-				int num3 = item2;
-				int num4 = item3;
-				GetSource()[num++] = (byte)num4;
-				GetSource()[num++] = (byte)num3;
-				GetSource()[num] = (byte)num2;
+				ValueTuple<int, int, int> mapped = GetIndexMapper()(i, GetSourceOffset());
+				GetSource()[index++] = (byte)mapped.Item3;
+				GetSource()[index++] = (byte)mapped.Item2;
+				GetSource()[index] = (byte)mapped.Item1;
 			}
 		}
 
@@ -171,13 +165,13 @@ namespace ImageFilters
 		{
 			for (int i = 0; i < GetPixelCount(); i++)
 			{
-				int num = GetDestOffset() + i * 3;
+				int index = GetDestOffset() + i * 3;
 				// Reads source at destOffset, then hands over the bytes third first, with the
 				// index and sourceOffset.
-				int num2 = GetSource()[num];
-				int num3 = GetSource()[num + 1];
-				int num4 = GetSource()[num + 2];
-				GetSink()(num4, num3, num2, i, GetSourceOffset());
+				int blue = GetSource()[index];
+				int green = GetSource()[index + 1];
+				int red = GetSource()[index + 2];
+				GetSink()(red, green, blue, i, GetSourceOffset());
 			}
 		}
 
@@ -185,45 +179,42 @@ namespace ImageFilters
 		{
 			for (int i = 0; i < GetPixelCount(); i++)
 			{
-				int num = GetDestOffset() + i * 3;
-				int num2 = GetSource()[num];
-				int num3 = GetSource()[num + 1];
-				int num4 = GetSource()[num + 2];
-				int num5;
-				int num6;
-				int num7;
+				int index = GetDestOffset() + i * 3;
+				int blue = GetSource()[index];
+				int green = GetSource()[index + 1];
+				int red = GetSource()[index + 2];
+				int newRed;
+				int newGreen;
+				int newBlue;
 				// rgbMapper wins, then floatMapper; contextMapper must be set when both are null.
 				if (GetRgbMapper() != null)
 				{
-					ValueTuple<int, int, int> valueTuple = GetRgbMapper()(num4, num3, num2);
-					num5 = valueTuple.Item1;
-					num6 = valueTuple.Item2;
-					num7 = valueTuple.Item3;
+					ValueTuple<int, int, int> mapped = GetRgbMapper()(red, green, blue);
+					newRed = mapped.Item1;
+					newGreen = mapped.Item2;
+					newBlue = mapped.Item3;
 				}
 				else if (GetFloatMapper() != null)
 				{
-					ValueTuple<float, float, float> valueTuple2 = GetFloatMapper()(num4, num3, num2);
+					ValueTuple<float, float, float> mapped = GetFloatMapper()(red, green, blue);
 					// Truncates toward zero before the byte cast: 255.9 gives 255, 256.0 gives 0.
-					num5 = (int)valueTuple2.Item1;
-					num6 = (int)valueTuple2.Item2;
-					num7 = (int)valueTuple2.Item3;
+					newRed = (int)mapped.Item1;
+					newGreen = (int)mapped.Item2;
+					newBlue = (int)mapped.Item3;
 				}
 				else
 				{
-					ValueTuple<int, int, int> valueTuple3 = GetContextMapper()(num4, num3, num2, i, GetSourceOffset());
-					num5 = valueTuple3.Item1;
-					num6 = valueTuple3.Item2;
-					num7 = valueTuple3.Item3;
+					ValueTuple<int, int, int> mapped = GetContextMapper()(red, green, blue, i, GetSourceOffset());
+					newRed = mapped.Item1;
+					newGreen = mapped.Item2;
+					newBlue = mapped.Item3;
 				}
-				num2 = num5;
-				num3 = num6;
-				num4 = num7;
 				// Output goes to dest at stride with the tuple order reversed back, so returning
 				// the arguments unchanged copies the pixel as read.
-				num = GetStride() + i * 3;
-				GetDest()[num++] = (byte)num4;
-				GetDest()[num++] = (byte)num3;
-				GetDest()[num] = (byte)num2;
+				index = GetStride() + i * 3;
+				GetDest()[index++] = (byte)newBlue;
+				GetDest()[index++] = (byte)newGreen;
+				GetDest()[index] = (byte)newRed;
 			}
 		}
 	}

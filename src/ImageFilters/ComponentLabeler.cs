@@ -121,11 +121,11 @@ namespace ImageFilters
 
 		public void Run()
 		{
-			int[] array = new int[4];
-			int[] array2 = new int[4];
+			int[] maskedNeighbours = new int[4];
+			int[] neighbourLabels = new int[4];
 			// Label offsets for left, above-left, above and above-right, in the same order as the
 			// mask neighbours below.
-			int[] array3 = new int[4]
+			int[] labelOffsets = new int[4]
 			{
 				-1,
 				-GetWidth() - 1,
@@ -134,8 +134,8 @@ namespace ImageFilters
 			};
 			for (int i = GetFirstRow(); i <= GetLastRow(); i++)
 			{
-				int num = i * GetStride();
-				int num2 = GetLabelOffset() + i;
+				int maskRowAbove = i * GetStride();
+				int labelRow = GetLabelOffset() + i;
 				for (int j = 0; j < GetWidth(); j++)
 				{
 					// mask has a one-pixel border: pixel (i, j) sits at (i+1)*stride + j + 1. The
@@ -144,55 +144,53 @@ namespace ImageFilters
 					{
 						continue;
 					}
-					int num3 = 0;
-					int num4 = 0;
-					int num5 = int.MaxValue;
-					int[] array4 = new int[4]
+					int maskedCount = 0;
+					int labelCount = 0;
+					int smallestLabel = int.MaxValue;
+					int[] maskNeighbours = new int[4]
 					{
-						GetMask()[j + num + GetStride()],
-						GetMask()[j + num],
-						GetMask()[j + num + 1],
-						GetMask()[j + num + 2]
+						GetMask()[j + maskRowAbove + GetStride()],
+						GetMask()[j + maskRowAbove],
+						GetMask()[j + maskRowAbove + 1],
+						GetMask()[j + maskRowAbove + 2]
 					};
-					for (int k = 0; k < array4.Length; k++)
+					for (int k = 0; k < maskNeighbours.Length; k++)
 					{
-						if (array4[k] <= 0)
+						if (maskNeighbours[k] <= 0)
 						{
 							continue;
 						}
-						array[num3++] = array4[k];
+						maskedNeighbours[maskedCount++] = maskNeighbours[k];
 						// labels has no border; the current row is labelOffset + i, with width
 						// entries per row.
-						int num6 = GetLabels()[j + num2 * GetWidth() + array3[k]];
-						if (num6 <= 0)
+						int label = GetLabels()[j + labelRow * GetWidth() + labelOffsets[k]];
+						if (label <= 0)
 						{
 							continue;
 						}
-						array2[num4++] = num6;
-						if (num6 < num5)
+						neighbourLabels[labelCount++] = label;
+						if (label < smallestLabel)
 						{
-							num5 = num6;
+							smallestLabel = label;
 						}
 					}
-					if (num3 == 0)
+					if (maskedCount == 0)
 					{
 						GetSets().Assign(GetNextLabel());
-						GetLabels()[j + num2 * GetWidth()] = GetNextLabel();
+						GetLabels()[j + labelRow * GetWidth()] = GetNextLabel();
 						// Once nextLabel reaches maxLabels it stops growing, so every later new
 						// component shares that label.
 						if (GetNextLabel() < GetMaxLabels())
 						{
-							int value = GetNextLabel() + 1;
-							SetNextLabel(value);
+							SetNextLabel(GetNextLabel() + 1);
 						}
 						continue;
 					}
 					// The smallest neighbour label wins.
-					GetLabels()[j + num2 * GetWidth()] = num5;
-					for (int l = 0; l < num3; l++)
+					GetLabels()[j + labelRow * GetWidth()] = smallestLabel;
+					for (int l = 0; l < maskedCount; l++)
 					{
-						int x = array2[l];
-						GetSets().Store(num5, x);
+						GetSets().Store(smallestLabel, neighbourLabels[l]);
 					}
 				}
 			}

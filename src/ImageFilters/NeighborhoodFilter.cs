@@ -133,74 +133,74 @@ namespace ImageFilters
 
 		public void Run()
 		{
-			int[] array = new int[8];
+			int[] neighbours = new int[8];
 			// Luma row offsets above, at and below the pixel; stride must exceed rowSpan or the
 			// above-left index goes negative at i = 0.
-			int num = GetStride() - GetRowSpan();
-			int num2 = GetStride();
-			int num3 = GetStride() + GetRowSpan();
+			int rowAbove = GetStride() - GetRowSpan();
+			int rowCentre = GetStride();
+			int rowBelow = GetStride() + GetRowSpan();
 			for (int i = 0; i < GetHeight(); i++)
 			{
-				int num4 = GetSourceOffset() + i * 3;
-				uint num5 = GetSource()[num4];
-				uint num6 = GetSource()[num4 + 1];
-				uint num7 = GetSource()[num4 + 2];
+				int index = GetSourceOffset() + i * 3;
+				uint blue = GetSource()[index];
+				uint green = GetSource()[index + 1];
+				uint red = GetSource()[index + 2];
 				// Clockwise from directly above, ending above-left. The array is reused for every
 				// pixel, so a mapper must not keep it.
-				array[0] = GetLuma()[num + i];
-				array[1] = GetLuma()[num + i + 1];
-				array[2] = GetLuma()[num2 + i + 1];
-				array[3] = GetLuma()[num3 + i + 1];
-				array[4] = GetLuma()[num3 + i];
-				array[5] = GetLuma()[num3 + i - 1];
-				array[6] = GetLuma()[num2 + i - 1];
-				array[7] = GetLuma()[num + i - 1];
+				neighbours[0] = GetLuma()[rowAbove + i];
+				neighbours[1] = GetLuma()[rowAbove + i + 1];
+				neighbours[2] = GetLuma()[rowCentre + i + 1];
+				neighbours[3] = GetLuma()[rowBelow + i + 1];
+				neighbours[4] = GetLuma()[rowBelow + i];
+				neighbours[5] = GetLuma()[rowBelow + i - 1];
+				neighbours[6] = GetLuma()[rowCentre + i - 1];
+				neighbours[7] = GetLuma()[rowAbove + i - 1];
 				// The centre luma indexes ReciprocalTable, so luma values must lie in 0..255.
-				uint num8 = (uint)GetLuma()[num2 + i];
-				int num9;
+				uint centre = (uint)GetLuma()[rowCentre + i];
+				int mapped;
 				// mapper wins when set; otherwise indexedMapper must be set.
 				if (GetMapper() != null)
 				{
-					num9 = GetMapper()((int)num8, array);
+					mapped = GetMapper()((int)centre, neighbours);
 				}
 				else
 				{
-					num9 = GetIndexedMapper()((int)num8, i, GetWidth(), array);
+					mapped = GetIndexedMapper()((int)centre, i, GetWidth(), neighbours);
 				}
-				uint num10;
-				if (num9 < 0)
+				uint brightness;
+				if (mapped < 0)
 				{
-					num10 = 0u;
+					brightness = 0u;
 				}
-				else if (num9 > 255)
+				else if (mapped > 255)
 				{
-					num10 = 255u;
+					brightness = 255u;
 				}
 				else
 				{
-					num10 = (uint)num9;
+					brightness = (uint)mapped;
 				}
 				// Each channel is scaled by the clamped result against the centre luma, then
 				// capped at 255.
-				num5 = (num10 * num5 * MathUtil.ReciprocalTable[num8]) >> 16;
-				if (num5 > 255)
+				blue = (brightness * blue * MathUtil.ReciprocalTable[centre]) >> 16;
+				if (blue > 255)
 				{
-					num5 = 255u;
+					blue = 255u;
 				}
-				num6 = (num10 * num6 * MathUtil.ReciprocalTable[num8]) >> 16;
-				if (num6 > 255)
+				green = (brightness * green * MathUtil.ReciprocalTable[centre]) >> 16;
+				if (green > 255)
 				{
-					num6 = 255u;
+					green = 255u;
 				}
-				num7 = (num10 * num7 * MathUtil.ReciprocalTable[num8]) >> 16;
-				if (num7 > 255)
+				red = (brightness * red * MathUtil.ReciprocalTable[centre]) >> 16;
+				if (red > 255)
 				{
-					num7 = 255u;
+					red = 255u;
 				}
-				num4 = GetDestOffset() + i * 3;
-				GetDest()[num4++] = (byte)num5;
-				GetDest()[num4++] = (byte)num6;
-				GetDest()[num4] = (byte)num7;
+				index = GetDestOffset() + i * 3;
+				GetDest()[index++] = (byte)blue;
+				GetDest()[index++] = (byte)green;
+				GetDest()[index] = (byte)red;
 			}
 		}
 	}

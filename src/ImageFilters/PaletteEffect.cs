@@ -12,12 +12,12 @@ namespace ImageFilters
 		private int destOffset;
 		private byte[] sourceBytes;
 		private byte[] destBytes;
+		private uint[] lumaMap;
 		private uint[] redMap;
 		private uint[] greenMap;
 		private uint[] blueMap;
-		private uint[] alphaMap;
 		private int pixelCount;
-		private bool inverted;
+		private bool perChannel;
 
 		public int GetSourceOffset()
 		{
@@ -59,6 +59,16 @@ namespace ImageFilters
 			destBytes = value;
 		}
 
+		public uint[] GetLumaMap()
+		{
+			return lumaMap;
+		}
+
+		public void SetLumaMap(uint[] value)
+		{
+			lumaMap = value;
+		}
+
 		public uint[] GetRedMap()
 		{
 			return redMap;
@@ -89,16 +99,6 @@ namespace ImageFilters
 			blueMap = value;
 		}
 
-		public uint[] GetAlphaMap()
-		{
-			return alphaMap;
-		}
-
-		public void SetAlphaMap(uint[] value)
-		{
-			alphaMap = value;
-		}
-
 		public int GetPixelCount()
 		{
 			return pixelCount;
@@ -109,20 +109,20 @@ namespace ImageFilters
 			pixelCount = value;
 		}
 
-		public bool GetInverted()
+		public bool GetPerChannel()
 		{
-			return inverted;
+			return perChannel;
 		}
 
-		public void SetInverted(bool value)
+		public void SetPerChannel(bool value)
 		{
-			inverted = value;
+			perChannel = value;
 		}
 
 		public void Run()
 		{
-			// inverted selects per-byte maps; otherwise the whole pixel is scaled by brightness.
-			if (GetInverted())
+			// perChannel selects per-byte maps; otherwise the whole pixel is scaled by brightness.
+			if (GetPerChannel())
 			{
 				ApplyChannelMaps();
 			}
@@ -136,20 +136,20 @@ namespace ImageFilters
 		{
 			for (int i = 0; i < GetPixelCount(); i++)
 			{
-				int num = GetSourceOffset() + i * 3;
-				uint num2 = GetSourceBytes()[num++];
-				uint num3 = GetSourceBytes()[num++];
-				uint num4 = GetSourceBytes()[num];
+				int index = GetSourceOffset() + i * 3;
+				uint blue = GetSourceBytes()[index++];
+				uint green = GetSourceBytes()[index++];
+				uint red = GetSourceBytes()[index];
 				// Each map is indexed by a raw byte, so it needs 256 entries. The third byte uses
-				// greenMap, the second blueMap, the first alphaMap; results are cast to byte
+				// redMap, the second greenMap, the first blueMap; results are cast to byte
 				// unclamped.
-				num4 = GetGreenMap()[num4];
-				num3 = GetBlueMap()[num3];
-				num2 = GetAlphaMap()[num2];
-				num = GetDestOffset() + i * 3;
-				GetDestBytes()[num++] = (byte)num2;
-				GetDestBytes()[num++] = (byte)num3;
-				GetDestBytes()[num] = (byte)num4;
+				red = GetRedMap()[red];
+				green = GetGreenMap()[green];
+				blue = GetBlueMap()[blue];
+				index = GetDestOffset() + i * 3;
+				GetDestBytes()[index++] = (byte)blue;
+				GetDestBytes()[index++] = (byte)green;
+				GetDestBytes()[index] = (byte)red;
 			}
 		}
 
@@ -157,35 +157,35 @@ namespace ImageFilters
 		{
 			for (int i = 0; i < GetPixelCount(); i++)
 			{
-				int num = GetSourceOffset() + i * 3;
-				uint num2 = GetSourceBytes()[num++];
-				uint num3 = GetSourceBytes()[num++];
-				uint num4 = GetSourceBytes()[num];
+				int index = GetSourceOffset() + i * 3;
+				uint blue = GetSourceBytes()[index++];
+				uint green = GetSourceBytes()[index++];
+				uint red = GetSourceBytes()[index];
 				// Weights sum to 64, so luma stays within 0..255, and the +32 rounds. White gives
 				// (64*255+32)>>6 = 255.
-				uint num5 = (7 * num2 + 38 * num3 + 19 * num4 + 32) >> 6;
-				uint num6 = GetRedMap()[num5];
-				// Every channel is scaled by the same redMap[luma] factor; clamping stops the byte
+				uint luma = (7 * blue + 38 * green + 19 * red + 32) >> 6;
+				uint mappedLuma = GetLumaMap()[luma];
+				// Every channel is scaled by the same lumaMap[luma] factor; clamping stops the byte
 				// cast from wrapping.
-				num2 = (num6 * num2 * MathUtil.ReciprocalTable[num5]) >> 16;
-				if (num2 > 255)
+				blue = (mappedLuma * blue * MathUtil.ReciprocalTable[luma]) >> 16;
+				if (blue > 255)
 				{
-					num2 = 255u;
+					blue = 255u;
 				}
-				num3 = (num6 * num3 * MathUtil.ReciprocalTable[num5]) >> 16;
-				if (num3 > 255)
+				green = (mappedLuma * green * MathUtil.ReciprocalTable[luma]) >> 16;
+				if (green > 255)
 				{
-					num3 = 255u;
+					green = 255u;
 				}
-				num4 = (num6 * num4 * MathUtil.ReciprocalTable[num5]) >> 16;
-				if (num4 > 255)
+				red = (mappedLuma * red * MathUtil.ReciprocalTable[luma]) >> 16;
+				if (red > 255)
 				{
-					num4 = 255u;
+					red = 255u;
 				}
-				num = GetDestOffset() + i * 3;
-				GetDestBytes()[num++] = (byte)num2;
-				GetDestBytes()[num++] = (byte)num3;
-				GetDestBytes()[num] = (byte)num4;
+				index = GetDestOffset() + i * 3;
+				GetDestBytes()[index++] = (byte)blue;
+				GetDestBytes()[index++] = (byte)green;
+				GetDestBytes()[index] = (byte)red;
 			}
 		}
 	}

@@ -112,31 +112,31 @@ namespace ImageFilters
 		{
 			for (int i = 0; i < GetPixelCount(); i++)
 			{
-				int num = GetSourceOffset() + i * 3;
-				uint num2 = GetSource()[num++];
-				uint num3 = GetSource()[num++];
-				uint num4 = GetSource()[num];
+				int index = GetSourceOffset() + i * 3;
+				uint blue = GetSource()[index++];
+				uint green = GetSource()[index++];
+				uint red = GetSource()[index];
 				// Same rounded luma as PaletteEffect, within 0..255.
-				uint num5 = (7 * num2 + 38 * num3 + 19 * num4 + 32) >> 6;
-				num = GetDestOffset() + i * 3;
+				uint luma = (7 * blue + 38 * green + 19 * red + 32) >> 6;
+				index = GetDestOffset() + i * 3;
 				// Both bounds are inclusive and the high test runs first, so if lowThreshold
 				// reaches highThreshold the overlap gets highValue.
-				if (num5 >= GetHighThreshold())
+				if (luma >= GetHighThreshold())
 				{
 					// Values above 255 keep only their low byte when cast.
-					num2 = GetHighValue();
-					num3 = GetHighValue();
-					num4 = GetHighValue();
+					blue = GetHighValue();
+					green = GetHighValue();
+					red = GetHighValue();
 				}
-				else if (num5 <= GetLowThreshold())
+				else if (luma <= GetLowThreshold())
 				{
-					num2 = GetLowValue();
-					num3 = GetLowValue();
-					num4 = GetLowValue();
+					blue = GetLowValue();
+					green = GetLowValue();
+					red = GetLowValue();
 				}
-				GetDest()[num++] = (byte)num2;
-				GetDest()[num++] = (byte)num3;
-				GetDest()[num] = (byte)num4;
+				GetDest()[index++] = (byte)blue;
+				GetDest()[index++] = (byte)green;
+				GetDest()[index] = (byte)red;
 			}
 		}
 	}

@@ -597,26 +597,26 @@ namespace App.Pipeline {
 				j.SetDestBytes(irregularBitmap.GetPixels());
 				j.SetSourceOffset(PixelIndex(0, r));
 				j.SetDestOffset(irregularBitmap.PixelIndex(0, r));
-				j.SetRedMap(lut);
+				j.SetLumaMap(lut);
 				j.SetPixelCount(Width);
 				l.Add(j);
 			}
 			RunRowTasks(l);
 		}
-		private void ApplyRgbLut(ImageSource img2, uint[] lut1, uint[] lut2, uint[] lut3) {
+		private void ApplyRgbLut(ImageSource img2, uint[] lutR, uint[] lutG, uint[] lutB) {
 			List<IRunnable> l = new List<IRunnable>(Height);
 
 			for (int r = 0; r < Height; r++) {
 				PaletteEffect j = new PaletteEffect();
-				j.SetInverted(true);
+				j.SetPerChannel(true);
 				j.SetSourceBytes(GetPixels());
 				j.SetDestBytes(img2.GetPixels());
 				j.SetSourceOffset(PixelIndex(0, r));
 				j.SetDestOffset(img2.PixelIndex(0, r));
 
-				j.SetGreenMap(lut1);
-				j.SetBlueMap(lut2);
-				j.SetAlphaMap(lut3);
+				j.SetRedMap(lutR);
+				j.SetGreenMap(lutG);
+				j.SetBlueMap(lutB);
 				j.SetPixelCount(Width);
 
 				l.Add(j);
@@ -1166,34 +1166,34 @@ namespace App.Pipeline {
 
 			List<IRunnable> t = new List<IRunnable>(threadCount);
 			for (int i = 0; i < threadCount; i++) {
-				ComponentLabeler plabeller = new ComponentLabeler();
-				plabeller.SetWidth(Width);
+				ComponentLabeler labeller = new ComponentLabeler();
+				labeller.SetWidth(Width);
 				int ystart = (int)(i * rowsPerThread + 0.5);
 				int yend = (int)((i + 1) * rowsPerThread + 0.5);
 				// Each band is copied with a one-pixel border of value 0, so the band's top and
 				// bottom edges look like background to its labeller. Blobs that cross a band edge
 				// are split here and joined again at the seams below.
 				short[] pixelData = GetPaddedShortIntensityRows(ystart, yend - 1, out int offset, 0);
-				plabeller.SetFirstRow(0);
-				plabeller.SetLastRow(yend - ystart);
-				plabeller.SetMask(pixelData);
-				plabeller.SetStride(offset);
-				plabeller.SetLabels(ids);
+				labeller.SetFirstRow(0);
+				labeller.SetLastRow(yend - ystart);
+				labeller.SetMask(pixelData);
+				labeller.SetStride(offset);
+				labeller.SetLabels(ids);
 				// The label offset is the band's first image row, so each band writes its labels
 				// into the right rows of ids.
-				plabeller.SetLabelOffset((int)(i * rowsPerThread + 0.5));
-				plabeller.SetSets(new DictionaryDisjointSet());
-				plabeller.SetNextLabel(i * maxBlobsPerThread + 1);
-				plabeller.SetMaxLabels((i + 1) * maxBlobsPerThread);
-				t.Add(plabeller);
+				labeller.SetLabelOffset((int)(i * rowsPerThread + 0.5));
+				labeller.SetSets(new DictionaryDisjointSet());
+				labeller.SetNextLabel(i * maxBlobsPerThread + 1);
+				labeller.SetMaxLabels((i + 1) * maxBlobsPerThread);
+				t.Add(labeller);
 			}
 			RunRowTasks(t);
 
 			//Remove partial IDs by reassigning them on neighbouring blobs from edge of threads. 
-			DictionaryDisjointSet finaler = ((ComponentLabeler)t[0]).GetSets() as DictionaryDisjointSet;
+			DictionaryDisjointSet mergedSets = ((ComponentLabeler)t[0]).GetSets() as DictionaryDisjointSet;
 			for (int i = 1; i < threadCount; i++) {
-				DictionaryDisjointSet merger = ((ComponentLabeler)t[i]).GetSets() as DictionaryDisjointSet;
-				finaler.AddNodes(merger.Nodes());
+				DictionaryDisjointSet bandSets = ((ComponentLabeler)t[i]).GetSets() as DictionaryDisjointSet;
+				mergedSets.AddNodes(bandSets.Nodes());
 			}
 			// For each seam, every labelled pixel in the first row of the lower band is joined
 			// with every labelled pixel above it, up-left or up-right of it in the last row of the
@@ -1215,15 +1215,15 @@ namespace App.Pipeline {
 							if (id2 > 0) foundIds.Add(id2);
 						}
 						if (foundIds.Count == 0) continue;
-						foreach (var i2 in foundIds) {
-							finaler.Store(id1, i2);
+						foreach (var foundId in foundIds) {
+							mergedSets.Store(id1, foundId);
 						}
 					}
 				}
 			}
 			// The count is read only after every seam union, so a blob that crosses several bands
 			// counts once.
-			int finalBlobCount = finaler.GetValue();
+			int finalBlobCount = mergedSets.GetValue();
 			//Return via performing the id substitution across all pixels
 			if (!logicalOnly) {
 				// Each pixel's band label is replaced by its set's representative. Rows are
@@ -1234,7 +1234,7 @@ namespace App.Pipeline {
 				Parallel.For(0, Height, opts, (i) => {
 					for (int j = 0; j < Width; j++) {
 						int id = ids[j + i * Width];
-						if (id > 0) ids[j + i * Width] = finaler.Lookup(id);
+						if (id > 0) ids[j + i * Width] = mergedSets.Lookup(id);
 					}
 				});
 			}
@@ -1249,26 +1249,26 @@ namespace App.Pipeline {
 			// sized 4096 × bands + 1 (labels start at 1) is handed to every band job. The per-band
 			// sets therefore need no merge step afterwards.
 			const int maxBlobsPerThread = 4096;
-			ArrayDisjointSet finaler = new ArrayDisjointSet(maxBlobsPerThread * threadCount + 1);
+			ArrayDisjointSet mergedSets = new ArrayDisjointSet(maxBlobsPerThread * threadCount + 1);
 			int[] ids = new int[Width * Height];
 
 			List<IRunnable> t = new List<IRunnable>(threadCount);
 			for (int i = 0; i < threadCount; i++) {
-				ComponentLabeler plabeller = new ComponentLabeler();
-				plabeller.SetWidth(Width);
+				ComponentLabeler labeller = new ComponentLabeler();
+				labeller.SetWidth(Width);
 				int ystart = (int)(i * rowsPerThread + 0.5);
 				int yend = (int)((i + 1) * rowsPerThread + 0.5);
 				short[] pixelData = GetPaddedShortIntensityRows(ystart, yend - 1, out int offset, 0);
-				plabeller.SetFirstRow(0);
-				plabeller.SetLastRow(yend - ystart);
-				plabeller.SetMask(pixelData);
-				plabeller.SetStride(offset);
-				plabeller.SetLabels(ids);
-				plabeller.SetLabelOffset((int)(i * rowsPerThread + 0.5));
-				plabeller.SetSets(finaler); //Shared store across all threads.
-				plabeller.SetNextLabel(i * maxBlobsPerThread + 1);
-				plabeller.SetMaxLabels((i + 1) * maxBlobsPerThread);
-				t.Add(plabeller);
+				labeller.SetFirstRow(0);
+				labeller.SetLastRow(yend - ystart);
+				labeller.SetMask(pixelData);
+				labeller.SetStride(offset);
+				labeller.SetLabels(ids);
+				labeller.SetLabelOffset((int)(i * rowsPerThread + 0.5));
+				labeller.SetSets(mergedSets); //Shared store across all threads.
+				labeller.SetNextLabel(i * maxBlobsPerThread + 1);
+				labeller.SetMaxLabels((i + 1) * maxBlobsPerThread);
+				t.Add(labeller);
 			}
 			RunRowTasks(t);
 
@@ -1289,19 +1289,19 @@ namespace App.Pipeline {
 							if (id2 > 0) foundIds.Add(id2);
 						}
 						if (foundIds.Count == 0) continue;
-						foreach (var i2 in foundIds) {
-							finaler.Store(id1, i2);
+						foreach (var foundId in foundIds) {
+							mergedSets.Store(id1, foundId);
 						}
 					}
 				}
 			}
 			var opts = new ParallelOptions();
 			opts.MaxDegreeOfParallelism = BatchImagePro.MaxThreads;
-			int finalBlobCount = finaler.GetValue();
+			int finalBlobCount = mergedSets.GetValue();
 			if (!logicalOnly) Parallel.For(0, Height, opts, (i) => {
 				for (int j = 0; j < Width; j++) {
 					int id = ids[j + i * Width];
-					if (id > 0) ids[j + i * Width] = finaler.Lookup(id);
+					if (id > 0) ids[j + i * Width] = mergedSets.Lookup(id);
 				}
 			});
 
