@@ -29,7 +29,7 @@ namespace ImageFilters
             if (this.Mode == Interpolation.NearestNeighbour)
             {
                 // Angle is in degrees; this converts it to radians, so 90 becomes about 1.5708.
-                DoRenderR((float)(this.Angle * 2d * Math.PI) / 360f);
+                DoRenderNearest((float)(this.Angle * 2d * Math.PI) / 360f);
             }
             else
             {
@@ -40,9 +40,9 @@ namespace ImageFilters
         {
             // FillColor is packed 0xRRGGBB; it is written out below in B, G, R order to match the
             // pixel layout.
-            byte xOndRt = (byte)((this.FillColor & 0xFF0000) >> 16);
-            byte xOndLt = (byte)(((this.FillColor & 0x00FF00) >> 8));
-            byte xOndBt = (byte)((this.FillColor & 0x0000FF));
+            byte colorR = (byte)((this.FillColor & 0xFF0000) >> 16);
+            byte colorG = (byte)(((this.FillColor & 0x00FF00) >> 8));
+            byte colorB = (byte)((this.FillColor & 0x0000FF));
 
             byte[] sourcePixelsData = this.Source.GetPixels();
 
@@ -90,9 +90,9 @@ namespace ImageFilters
                 // rejected here although it would truncate to 0.
                 if (sn < 0 || sn >= this.SourceWidth || cs < 0 || cs >= this.SourceHeight)
                 {
-                    this.DestPixels[dstOffset++] = xOndBt;
-                    this.DestPixels[dstOffset++] = xOndLt;
-                    this.DestPixels[dstOffset]   = xOndRt;
+                    this.DestPixels[dstOffset++] = colorB;
+                    this.DestPixels[dstOffset++] = colorG;
+                    this.DestPixels[dstOffset]   = colorR;
                 }
                 else
                 {
@@ -101,13 +101,13 @@ namespace ImageFilters
                     int constN = ((int)sn < this.SourceWidth - 1) ? 3 : 0;
                     int constM = (u1 < this.SourceHeight - 1) ? 1 : 0;
 
-                    int u1TrueTargetHeight = this.RowOffsets[u1];
-                    int u1Plus1TyTargetHeight = this.RowOffsets[u1 + constM];
+                    int rowOffset = this.RowOffsets[u1];
+                    int nextRowOffset = this.RowOffsets[u1 + constM];
                     
-                    int sourcePixelsData1Address = u1TrueTargetHeight + (int)sn * 3;
-                    int sourcePixelsData2Address = u1TrueTargetHeight + (int)sn * 3 + constN;
-                    int sourcePixelsData3Address = u1Plus1TyTargetHeight + (int)sn * 3;
-                    int sourcePixelsData4Address = u1Plus1TyTargetHeight + (int)sn * 3 + constN;
+                    int sourcePixelsData1Address = rowOffset + (int)sn * 3;
+                    int sourcePixelsData2Address = rowOffset + (int)sn * 3 + constN;
+                    int sourcePixelsData3Address = nextRowOffset + (int)sn * 3;
+                    int sourcePixelsData4Address = nextRowOffset + (int)sn * 3 + constN;
 
                     // uc and tc are fractional parts: sn = 4.25 and cs = 7.5 give weights 0.375,
                     // 0.125, 0.375, 0.125, which sum to 1.
@@ -123,34 +123,34 @@ namespace ImageFilters
                     float Weight4 = uc * tc;
 
                     // extract RGB data from each of the four pixels
-                    int a2 = sourcePixelsData[sourcePixelsData1Address];
-                    int b2 = sourcePixelsData[sourcePixelsData2Address];
-                    int c2 = sourcePixelsData[sourcePixelsData3Address];
-                    int d2 = sourcePixelsData[sourcePixelsData4Address];
+                    int topLeft = sourcePixelsData[sourcePixelsData1Address];
+                    int topRight = sourcePixelsData[sourcePixelsData2Address];
+                    int bottomLeft = sourcePixelsData[sourcePixelsData3Address];
+                    int bottomRight = sourcePixelsData[sourcePixelsData4Address];
 
                     // calculate weighted average
 
-                    int AverageMap2 = (int)(a2 * Weight1 + b2 * Weight2 + c2 * Weight3 + d2 * Weight4);
+                    int average = (int)(topLeft * Weight1 + topRight * Weight2 + bottomLeft * Weight3 + bottomRight * Weight4);
 
                     // copy map data to destination image
-                    this.DestPixels[dstOffset++] = (byte)((AverageMap2 > 255) ? 255 : AverageMap2);
+                    this.DestPixels[dstOffset++] = (byte)((average > 255) ? 255 : average);
 
-                    a2 = sourcePixelsData[sourcePixelsData1Address + 1];
-                    b2 = sourcePixelsData[sourcePixelsData2Address + 1];
-                    c2 = sourcePixelsData[sourcePixelsData3Address + 1];
-                    d2 = sourcePixelsData[sourcePixelsData4Address + 1];
+                    topLeft = sourcePixelsData[sourcePixelsData1Address + 1];
+                    topRight = sourcePixelsData[sourcePixelsData2Address + 1];
+                    bottomLeft = sourcePixelsData[sourcePixelsData3Address + 1];
+                    bottomRight = sourcePixelsData[sourcePixelsData4Address + 1];
 
-                    AverageMap2 = (int)(a2 * Weight1 + b2 * Weight2 + c2 * Weight3 + d2 * Weight4);
-                    this.DestPixels[dstOffset++] = (byte)((AverageMap2 > 255) ? 255 : AverageMap2);
+                    average = (int)(topLeft * Weight1 + topRight * Weight2 + bottomLeft * Weight3 + bottomRight * Weight4);
+                    this.DestPixels[dstOffset++] = (byte)((average > 255) ? 255 : average);
 
-                    a2 = sourcePixelsData[sourcePixelsData1Address + 2];
-                    b2 = sourcePixelsData[sourcePixelsData2Address + 2];
-                    c2 = sourcePixelsData[sourcePixelsData3Address + 2];
-                    d2 = sourcePixelsData[sourcePixelsData4Address + 2];
+                    topLeft = sourcePixelsData[sourcePixelsData1Address + 2];
+                    topRight = sourcePixelsData[sourcePixelsData2Address + 2];
+                    bottomLeft = sourcePixelsData[sourcePixelsData3Address + 2];
+                    bottomRight = sourcePixelsData[sourcePixelsData4Address + 2];
 
-                    AverageMap2 = (int)(a2 * Weight1 + b2 * Weight2 + c2 * Weight3 + d2 * Weight4);
+                    average = (int)(topLeft * Weight1 + topRight * Weight2 + bottomLeft * Weight3 + bottomRight * Weight4);
 
-                    this.DestPixels[dstOffset] = (byte)((AverageMap2 > 255) ? 255 : AverageMap2);
+                    this.DestPixels[dstOffset] = (byte)((average > 255) ? 255 : average);
                 }
             }
         }
@@ -159,7 +159,7 @@ namespace ImageFilters
          * Simple Rotate
          * 
          * */
-        void DoRenderR(float angle)
+        void DoRenderNearest(float angle)
         {
             byte colorR = (byte)((this.FillColor & 0xFF0000) >> 16);
             byte colorG = (byte)((this.FillColor & 0x00FF00) >> 8);
