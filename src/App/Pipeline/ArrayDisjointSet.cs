@@ -132,28 +132,28 @@ namespace App.Pipeline
             {
                 return;
             }
-            Node node = nodes[this.GetValueAt(u)];
-            Node node2 = nodes[this.GetValueAt(v)];
-            if (node.Id() == node2.Id())
+            Node root = nodes[this.GetValueAt(u)];
+            Node other = nodes[this.GetValueAt(v)];
+            if (root.Id() == other.Id())
             {
                 return;
             }
             // The smaller tree is hung under the larger one, which keeps trees shallow. For
             // example, joining a set of size 3 with a set of size 5 gives the root of size 5 a
             // size of 8.
-            if (node.Size() < node2.Size())
+            if (root.Size() < other.Size())
             {
-                Node node3 = node;
-                node = node2;
-                node2 = node3;
+                Node swap = root;
+                root = other;
+                other = swap;
             }
-            node2.Parent(node.Id());
-            node.Size(node.Size() + node2.Size());
+            other.Parent(root.Id());
+            root.Size(root.Size() + other.Size());
             // Rank is kept up to date but never used to choose the new root. Size alone decides
             // that.
-            if (node.Rank() == node2.Rank())
+            if (root.Rank() == other.Rank())
             {
-                node.Rank(node.Rank() + 1);
+                root.Rank(root.Rank() + 1);
             }
         }
     }

@@ -146,25 +146,25 @@ namespace App.Pipeline
             {
                 return;
             }
-            Node node = nodes[this.GetValueAt(u)];
-            Node node2 = nodes[this.GetValueAt(v)];
-            if (node.Id() == node2.Id())
+            Node root = nodes[this.GetValueAt(u)];
+            Node other = nodes[this.GetValueAt(v)];
+            if (root.Id() == other.Id())
             {
                 return;
             }
             // The root of the smaller set is attached under the root of the larger set. The sizes
             // add up, so sets of size 2 and 4 give a root of size 6.
-            if (node.Size() < node2.Size())
+            if (root.Size() < other.Size())
             {
-                Node node3 = node;
-                node = node2;
-                node2 = node3;
+                Node swap = root;
+                root = other;
+                other = swap;
             }
-            node2.Parent(node.Id());
-            node.Size(node.Size() + node2.Size());
-            if (node.Rank() == node2.Rank())
+            other.Parent(root.Id());
+            root.Size(root.Size() + other.Size());
+            if (root.Rank() == other.Rank())
             {
-                node.Rank(node.Rank() + 1);
+                root.Rank(root.Rank() + 1);
             }
         }
 

@@ -534,8 +534,8 @@ namespace RenveFen.Imaging
                     {
                         // The magnitude is expected in the range 0 to 1; the value is scaled to 0
                         // to 255 and copied into all three channels to give a gray level.
-                        var value1 = (int)(255 * magnitude);
-                        var drawingValue = value1 | value1 << 8 | value1 << 16;
+                        var grey = (int)(255 * magnitude);
+                        var drawingValue = grey | grey << 8 | grey << 16;
                         processImage.PlotLine(
                             xPos, yPos, degree, cellSize / 2, drawingValue);
                     }
@@ -569,7 +569,7 @@ namespace RenveFen.Imaging
                     var yPos = yIndex * cellSize + yOffset;
                     float degreeValue = 0;
                     float maxMagnitude = 0;
-                    int value1;
+                    int grey;
                     int drawingValue; 
                     for (var radIndex = 0; radIndex < 36; radIndex++)
                     {
@@ -578,13 +578,13 @@ namespace RenveFen.Imaging
 
                         if (value != 0)
                         {
-                            value1 = (int)(255 * value);
-                            drawingValue = value1 | value1 << 8 | value1 << 16;
+                            grey = (int)(255 * value);
+                            drawingValue = grey | grey << 8 | grey << 16;
                             // The 36 bins fold onto 9 orientations 20 degrees apart (0 to 160),
                             // converted to radians; bins 0, 9, 18 and 27 all draw at 0.
                             var degree = (radIndex % 9) * 20 * ((float)Math.PI / 180.0f);
                             hogImage.PlotLine(
-                                xPos, yPos, (float)degree, cellSize / 2, drawingValue);
+                                xPos, yPos, degree, cellSize / 2, drawingValue);
 
                             if (value > maxMagnitude)
                             {
@@ -598,10 +598,10 @@ namespace RenveFen.Imaging
                     // weaker ones.
                     if (maxMagnitude != 0)
                     {
-                        value1 = (int)(255 * maxMagnitude);
-                        drawingValue = value1 | value1 << 8 | value1 << 16;
+                        grey = (int)(255 * maxMagnitude);
+                        drawingValue = grey | grey << 8 | grey << 16;
                         hogImage.PlotLine(
-                            xPos, yPos, (float)degreeValue, cellSize / 2,
+                            xPos, yPos, degreeValue, cellSize / 2,
                             drawingValue);
                     }
                 }
