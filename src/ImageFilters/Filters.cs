@@ -30,97 +30,81 @@ namespace ImageFilters
         private byte[] targetPixels;
         private int pixelCount;
 
-        [SpecialName]
         public Interpolation GetSampler()
         {
             return sampler;
         }
 
-        [SpecialName]
         public void SetSampler(Interpolation value)
         {
             sampler = value;
         }
 
-        [SpecialName]
         public ImageSource GetSource()
         {
             return source;
         }
 
-        [SpecialName]
         public void SetSource(ImageSource value)
         {
             source = value;
         }
 
-        [SpecialName]
         public int GetOutputOffset()
         {
             return outputOffset;
         }
 
-        [SpecialName]
         public void SetOutputOffset(int value)
         {
             outputOffset = value;
         }
 
-        [SpecialName]
         public int[] GetRowOffsets()
         {
             return rowOffsets;
         }
 
-        [SpecialName]
         public void SetRowOffsets(int[] value)
         {
             rowOffsets = value;
         }
 
-        [SpecialName]
         public int GetRow()
         {
             return row;
         }
 
-        [SpecialName]
         public void SetRow(int value)
         {
             row = value;
         }
 
-        [SpecialName]
         public byte[] GetSourcePixels()
         {
             return sourcePixels;
         }
 
-        [SpecialName]
         public void SetSourcePixels(byte[] value)
         {
             sourcePixels = value;
         }
 
-        [SpecialName]
         public byte[] GetTargetPixels()
         {
             return targetPixels;
         }
 
-        [SpecialName]
         public void SetTargetPixels(byte[] value)
         {
             targetPixels = value;
         }
 
-        [SpecialName]
         public int GetPixelCount()
         {
             return pixelCount;
         }
 
-        [SpecialName]
         public void SetPixelCount(int value)
         {
             pixelCount = value;
@@ -272,145 +256,121 @@ namespace ImageFilters
         private bool inverted;
         private int negativeFactor;
 
-        [SpecialName]
         public int GetOutputOffset()
         {
             return outputOffset;
         }
 
-        [SpecialName]
         public void SetOutputOffset(int value)
         {
             outputOffset = value;
         }
 
-        [SpecialName]
         public byte[] GetOutputPixels()
         {
             return outputPixels;
         }
 
-        [SpecialName]
         public void SetOutputPixels(byte[] value)
         {
             outputPixels = value;
         }
 
-        [SpecialName]
         public int[] GetOutputValues()
         {
             return outputValues;
         }
 
-        [SpecialName]
         public void SetOutputValues(int[] value)
         {
             outputValues = value;
         }
 
-        [SpecialName]
         public int GetRowCount()
         {
             return rowCount;
         }
 
-        [SpecialName]
         public void SetRowCount(int value)
         {
             rowCount = value;
         }
 
-        [SpecialName]
         public int[] GetKernel()
         {
             return kernel;
         }
 
-        [SpecialName]
         public void SetKernel(int[] value)
         {
             kernel = value;
         }
 
-        [SpecialName]
         public int GetKernelCenterY()
         {
             return kernelCenterY;
         }
 
-        [SpecialName]
         public void SetKernelCenterY(int value)
         {
             kernelCenterY = value;
         }
 
-        [SpecialName]
         public int GetBias()
         {
             return bias;
         }
 
-        [SpecialName]
         public void SetBias(int value)
         {
             bias = value;
         }
 
-        [SpecialName]
         public byte[] GetInputPixels()
         {
             return inputPixels;
         }
 
-        [SpecialName]
         public void SetInputPixels(byte[] value)
         {
             inputPixels = value;
         }
 
-        [SpecialName]
         public int GetInputStride()
         {
             return inputStride;
         }
 
-        [SpecialName]
         public void SetInputStride(int value)
         {
             inputStride = value;
         }
 
-        [SpecialName]
         public int GetKernelWidth()
         {
             return kernelWidth;
         }
 
-        [SpecialName]
         public void SetKernelWidth(int value)
         {
             kernelWidth = value;
         }
 
-        [SpecialName]
         public int GetKernelHeight()
         {
             return kernelHeight;
         }
 
-        [SpecialName]
         public void SetKernelHeight(int value)
         {
             kernelHeight = value;
         }
 
-        [SpecialName]
         public bool GetInverted()
         {
             return inverted;
         }
 
-        [SpecialName]
         public void SetInverted(bool value)
         {
             inverted = value;
@@ -531,157 +491,131 @@ namespace ImageFilters
         private int maskWidth;
         private int maskHeight;
 
-        [SpecialName]
         public byte[] GetSourcePixels()
         {
             return sourcePixels;
         }
 
-        [SpecialName]
         public void SetSourcePixels(byte[] value)
         {
             sourcePixels = value;
         }
 
-        [SpecialName]
         public ImageSource GetInput()
         {
             return input;
         }
 
-        [SpecialName]
         public void SetInput(ImageSource value)
         {
             input = value;
         }
 
-        [SpecialName]
         public int GetHeight()
         {
             return height;
         }
 
-        [SpecialName]
         public void SetHeight(int value)
         {
             height = value;
         }
 
-        [SpecialName]
         public int GetWidth()
         {
             return width;
         }
 
-        [SpecialName]
         public void SetWidth(int value)
         {
             width = value;
         }
 
-        [SpecialName]
         public int GetCenterY()
         {
             return centerY;
         }
 
-        [SpecialName]
         public void SetCenterY(int value)
         {
             centerY = value;
         }
 
-        [SpecialName]
         public int[] GetRowOffsets()
         {
             return rowOffsets;
         }
 
-        [SpecialName]
         public void SetRowOffsets(int[] value)
         {
             rowOffsets = value;
         }
 
-        [SpecialName]
         public int GetOutputOffset()
         {
             return outputOffset;
         }
 
-        [SpecialName]
         public void SetOutputOffset(int value)
         {
             outputOffset = value;
         }
 
-        [SpecialName]
         public byte[] GetOutputPixels()
         {
             return outputPixels;
         }
 
-        [SpecialName]
         public void SetOutputPixels(byte[] value)
         {
             outputPixels = value;
         }
 
-        [SpecialName]
         public byte[] GetIntensities()
         {
             return intensities;
         }
 
-        [SpecialName]
         public void SetIntensities(byte[] value)
         {
             intensities = value;
         }
 
-        [SpecialName]
         public int GetStride()
         {
             return stride;
         }
 
-        [SpecialName]
         public void SetStride(int value)
         {
             stride = value;
         }
 
-        [SpecialName]
         public int[] GetMask()
         {
             return mask;
         }
 
-        [SpecialName]
         public void SetMask(int[] value)
         {
             mask = value;
         }
 
-        [SpecialName]
         public int GetMaskWidth()
         {
             return maskWidth;
         }
 
-        [SpecialName]
         public void SetMaskWidth(int value)
         {
             maskWidth = value;
         }
 
-        [SpecialName]
         public int GetMaskHeight()
         {
             return maskHeight;
         }
 
-        [SpecialName]
         public void SetMaskHeight(int value)
         {
             maskHeight = value;
@@ -783,109 +717,91 @@ namespace ImageFilters
         private byte[] counts = new byte[256];
         private byte[] levels = new byte[256];
 
-        [SpecialName]
         public int GetInputOffset()
         {
             return inputOffset;
         }
 
-        [SpecialName]
         public void SetInputOffset(int value)
         {
             inputOffset = value;
         }
 
-        [SpecialName]
         public int GetOutputOffset()
         {
             return outputOffset;
         }
 
-        [SpecialName]
         public void SetOutputOffset(int value)
         {
             outputOffset = value;
         }
 
-        [SpecialName]
         public byte[] GetInputPixels()
         {
             return inputPixels;
         }
 
-        [SpecialName]
         public void SetInputPixels(byte[] value)
         {
             inputPixels = value;
         }
 
-        [SpecialName]
         public byte[] GetOutputPixels()
         {
             return outputPixels;
         }
 
-        [SpecialName]
         public void SetOutputPixels(byte[] value)
         {
             outputPixels = value;
         }
 
-        [SpecialName]
         public int GetPixelCount()
         {
             return pixelCount;
         }
 
-        [SpecialName]
         public void SetPixelCount(int value)
         {
             pixelCount = value;
         }
 
-        [SpecialName]
         public byte[] GetNeighborhoodPixels()
         {
             return neighborhoodPixels;
         }
 
-        [SpecialName]
         public void SetNeighborhoodPixels(byte[] value)
         {
             neighborhoodPixels = value;
         }
 
-        [SpecialName]
         public int GetRowAbove()
         {
             return rowAbove;
         }
 
-        [SpecialName]
         public void SetRowAbove(int value)
         {
             rowAbove = value;
         }
 
-        [SpecialName]
         public int GetRowCurrent()
         {
             return rowCurrent;
         }
 
-        [SpecialName]
         public void SetRowCurrent(int value)
         {
             rowCurrent = value;
         }
 
-        [SpecialName]
         public int GetRowBelow()
         {
             return rowBelow;
         }
 
-        [SpecialName]
         public void SetRowBelow(int value)
         {
             rowBelow = value;
@@ -982,49 +898,41 @@ namespace ImageFilters
         private int pixelCount;
         private int[] histogram;
 
-        [SpecialName]
         public int GetInputOffset()
         {
             return inputOffset;
         }
 
-        [SpecialName]
         public void SetInputOffset(int value)
         {
             inputOffset = value;
         }
 
-        [SpecialName]
         public byte[] GetInputPixels()
         {
             return inputPixels;
         }
 
-        [SpecialName]
         public void SetInputPixels(byte[] value)
         {
             inputPixels = value;
         }
 
-        [SpecialName]
         public int GetPixelCount()
         {
             return pixelCount;
         }
 
-        [SpecialName]
         public void SetPixelCount(int value)
         {
             pixelCount = value;
         }
 
-        [SpecialName]
         public int[] GetHistogram()
         {
             return histogram;
         }
 
-        [SpecialName]
         public void SetHistogram(int[] value)
         {
             histogram = value;
@@ -1086,61 +994,51 @@ namespace ImageFilters
         private byte[] outputPixels;
         private int pixelCount;
 
-        [SpecialName]
         public int GetInputOffset()
         {
             return inputOffset;
         }
 
-        [SpecialName]
         public void SetInputOffset(int value)
         {
             inputOffset = value;
         }
 
-        [SpecialName]
         public int GetOutputOffset()
         {
             return outputOffset;
         }
 
-        [SpecialName]
         public void SetOutputOffset(int value)
         {
             outputOffset = value;
         }
 
-        [SpecialName]
         public byte[] GetInputPixels()
         {
             return inputPixels;
         }
 
-        [SpecialName]
         public void SetInputPixels(byte[] value)
         {
             inputPixels = value;
         }
 
-        [SpecialName]
         public byte[] GetOutputPixels()
         {
             return outputPixels;
         }
 
-        [SpecialName]
         public void SetOutputPixels(byte[] value)
         {
             outputPixels = value;
         }
 
-        [SpecialName]
         public int GetPixelCount()
         {
             return pixelCount;
         }
 
-        [SpecialName]
         public void SetPixelCount(int value)
         {
             pixelCount = value;
