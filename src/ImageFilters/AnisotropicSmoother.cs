@@ -4,27 +4,26 @@ using App.Pipeline;
 namespace ImageFilters
 {
     /// <summary>
-    /// Edge-preserving 3x3 smoothing of one row of 3-byte pixels, using three rows PlaneE, PlaneD
-    /// and PlaneA. PlaneD is indexed with OffsetA, and PlaneA with OffsetD. Output receives Length
-    /// pixels.
+    /// Edge-preserving 3x3 smoothing of one row of 3-byte pixels, using the row above, the centre
+    /// row and the row below, each read from its own offset. Output receives Length pixels.
     /// </summary>
     internal sealed class AnisotropicSmoother : IRunnable
     {
         public int Shift { get; set; }
 
-        public int OffsetD { get; set; }
+        public int RowAboveOffset { get; set; }
 
-        public int OffsetA { get; set; }
+        public int RowCentreOffset { get; set; }
 
-        public int OffsetE { get; set; }
+        public int RowBelowOffset { get; set; }
 
         public int OffsetOut { get; set; }
 
-        public byte[] PlaneA { get; set; }
+        public byte[] RowAbove { get; set; }
 
-        public byte[] PlaneD { get; set; }
+        public byte[] RowCentre { get; set; }
 
-        public byte[] PlaneE { get; set; }
+        public byte[] RowBelow { get; set; }
 
         public byte[] Output { get; set; }
 
@@ -47,19 +46,19 @@ namespace ImageFilters
             {
                 uint first = channel;
                 uint second = first + 3;
-                uint centre = this.PlaneD[second + this.OffsetA];
+                uint centre = this.RowCentre[second + this.RowCentreOffset];
                 // Column sums slide along the row, so each step reads only one new column of three
                 // samples.
-                uint previousSum = (uint)this.PlaneE[first + this.OffsetE] + (uint)this.PlaneD[first + this.OffsetA] + (uint)this.PlaneA[first + this.OffsetD];
-                uint currentSum = this.PlaneE[second + this.OffsetE] + centre + this.PlaneA[second + this.OffsetD];
+                uint previousSum = (uint)this.RowBelow[first + this.RowBelowOffset] + (uint)this.RowCentre[first + this.RowCentreOffset] + (uint)this.RowAbove[first + this.RowAboveOffset];
+                uint currentSum = this.RowBelow[second + this.RowBelowOffset] + centre + this.RowAbove[second + this.RowAboveOffset];
                 // Length - 2 is computed as int and then compared as unsigned. Length below 2
                 // would wrap, so Length must be at least 2.
                 for (uint i = 0u; i < this.Length - 2; i++)
                 {
                     uint next = (i + 2) * 3 + channel;
                     uint target = (i + 1) * 3 + channel;
-                    uint nextCentre = this.PlaneD[next + this.OffsetA];
-                    uint nextSum = this.PlaneE[next + this.OffsetE] + nextCentre + this.PlaneA[next + this.OffsetD];
+                    uint nextCentre = this.RowCentre[next + this.RowCentreOffset];
+                    uint nextSum = this.RowBelow[next + this.RowBelowOffset] + nextCentre + this.RowAbove[next + this.RowAboveOffset];
                     uint neighbourhood = previousSum + currentSum + nextSum - centre;
                     // The weight grows with how far the centre differs from its 8 neighbours,
                     // scaled down by Shift. A large difference keeps more of the centre. For
@@ -83,10 +82,10 @@ namespace ImageFilters
                     uint first = (uint)(side * (this.Length - 2)) * side * 3 + channel;
                     uint second = first + 3;
                     uint target = first + side * 3;
-                    int edge = this.PlaneD[first + side * 3 + this.OffsetA];
+                    int edge = this.RowCentre[first + side * 3 + this.RowCentreOffset];
                     // Six samples from two columns minus the edge pixel leaves 5 neighbours. The
                     // base divisor of 8 with edgeBias -3 therefore averages 5.
-                    uint sum = (uint)this.PlaneE[first + this.OffsetE] + (uint)this.PlaneD[first + this.OffsetA] + (uint)this.PlaneA[first + this.OffsetD] + (uint)this.PlaneE[second + this.OffsetE] + (uint)this.PlaneD[second + this.OffsetA] + (uint)this.PlaneA[second + this.OffsetD] - (uint)edge;
+                    uint sum = (uint)this.RowBelow[first + this.RowBelowOffset] + (uint)this.RowCentre[first + this.RowCentreOffset] + (uint)this.RowAbove[first + this.RowAboveOffset] + (uint)this.RowBelow[second + this.RowBelowOffset] + (uint)this.RowCentre[second + this.RowCentreOffset] + (uint)this.RowAbove[second + this.RowAboveOffset] - (uint)edge;
                     int weight = Math.Abs((int)((edge << 3) - sum)) >> this.Shift;
                     uint value = (uint)((sum + edge * weight) / (8 + weight + edgeBias));
                     this.Output[target + this.OffsetOut] = (byte)value;

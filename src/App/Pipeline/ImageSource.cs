@@ -1317,7 +1317,6 @@ namespace App.Pipeline {
 			int halfSize = 3;
 			// Local Adaptive Noise Reduction (LANR)
 			ImageSource newImg = null;
-			ImageSource newImg1 = this;
 			// Images under three rows or columns are returned as an unchanged copy.
 			if ((Height < 3) || (Width < 3)) {
 				newImg = (ImageSource)Copy();
@@ -1329,13 +1328,13 @@ namespace App.Pipeline {
 				newImg = CreateBlankFrom(this);
 				AnisotropicSmoother t0 = new AnisotropicSmoother();
 				t0.Shift = halfSize;
-				t0.PlaneA = left;
-				t0.PlaneD = newImg1.GetPixels();
-				t0.PlaneE = newImg1.GetPixels();
+				t0.RowAbove = left;
+				t0.RowCentre = GetPixels();
+				t0.RowBelow = GetPixels();
 				t0.Output = newImg.GetPixels();
-				t0.OffsetD = 0;
-				t0.OffsetA = PixelIndex(0, 0);
-				t0.OffsetE = PixelIndex(0, 1);
+				t0.RowAboveOffset = 0;
+				t0.RowCentreOffset = PixelIndex(0, 0);
+				t0.RowBelowOffset = PixelIndex(0, 1);
 				t0.OffsetOut = newImg.PixelIndex(0, 0);
 				t0.Clamp = true;
 				t0.Length = Width;
@@ -1345,13 +1344,13 @@ namespace App.Pipeline {
 				for (int i = 0; i <= Height - 3; i++) {
 					t0 = new AnisotropicSmoother();
 					t0.Shift = halfSize;
-					t0.PlaneA = newImg1.GetPixels();
-					t0.PlaneD = newImg1.GetPixels();
-					t0.PlaneE = newImg1.GetPixels();
+					t0.RowAbove = GetPixels();
+					t0.RowCentre = GetPixels();
+					t0.RowBelow = GetPixels();
 					t0.Output = newImg.GetPixels();
-					t0.OffsetD = PixelIndex(0, i);
-					t0.OffsetA = PixelIndex(0, i + 1);
-					t0.OffsetE = PixelIndex(0, i + 2);
+					t0.RowAboveOffset = PixelIndex(0, i);
+					t0.RowCentreOffset = PixelIndex(0, i + 1);
+					t0.RowBelowOffset = PixelIndex(0, i + 2);
 					t0.OffsetOut = newImg.PixelIndex(0, i + 1);
 					t0.Clamp = false;
 					t0.Length = Width;
@@ -1359,13 +1358,13 @@ namespace App.Pipeline {
 				}
 				t0 = new AnisotropicSmoother();
 				t0.Shift = halfSize;
-				t0.PlaneA = newImg1.GetPixels();
-				t0.PlaneD = newImg1.GetPixels();
-				t0.PlaneE = left;
+				t0.RowAbove = GetPixels();
+				t0.RowCentre = GetPixels();
+				t0.RowBelow = left;
 				t0.Output = newImg.GetPixels();
-				t0.OffsetD = PixelIndex(0, Height - 2);
-				t0.OffsetA = PixelIndex(0, Height - 1);
-				t0.OffsetE = 0;
+				t0.RowAboveOffset = PixelIndex(0, Height - 2);
+				t0.RowCentreOffset = PixelIndex(0, Height - 1);
+				t0.RowBelowOffset = 0;
 				t0.OffsetOut = newImg.PixelIndex(0, Height - 1);
 				t0.Clamp = true;
 				t0.Length = Width;
