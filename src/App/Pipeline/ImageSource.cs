@@ -588,31 +588,31 @@ namespace App.Pipeline {
 			}
 			return outshort;
 		}
-		private void ApplyIntensityLut(ImageSource irregularBitmap, uint[] lut) {
+		private void ApplyIntensityLut(ImageSource target, uint[] lut) {
 			List<IRunnable> l = new List<IRunnable>(Height);
 			for (int r = 0; r < Height; r++) {
 				PaletteEffect j = new PaletteEffect();
 
 				j.SetSourceBytes(GetPixels());
-				j.SetDestBytes(irregularBitmap.GetPixels());
+				j.SetDestBytes(target.GetPixels());
 				j.SetSourceOffset(PixelIndex(0, r));
-				j.SetDestOffset(irregularBitmap.PixelIndex(0, r));
+				j.SetDestOffset(target.PixelIndex(0, r));
 				j.SetLumaMap(lut);
 				j.SetPixelCount(Width);
 				l.Add(j);
 			}
 			RunRowTasks(l);
 		}
-		private void ApplyRgbLut(ImageSource img2, uint[] lutR, uint[] lutG, uint[] lutB) {
+		private void ApplyRgbLut(ImageSource target, uint[] lutR, uint[] lutG, uint[] lutB) {
 			List<IRunnable> l = new List<IRunnable>(Height);
 
 			for (int r = 0; r < Height; r++) {
 				PaletteEffect j = new PaletteEffect();
 				j.SetPerChannel(true);
 				j.SetSourceBytes(GetPixels());
-				j.SetDestBytes(img2.GetPixels());
+				j.SetDestBytes(target.GetPixels());
 				j.SetSourceOffset(PixelIndex(0, r));
-				j.SetDestOffset(img2.PixelIndex(0, r));
+				j.SetDestOffset(target.PixelIndex(0, r));
 
 				j.SetRedMap(lutR);
 				j.SetGreenMap(lutG);
@@ -684,9 +684,9 @@ namespace App.Pipeline {
 		/// </summary>
 		public IBitmapImage Add(IBitmapImage image2, float brightnessScale) {
 			if (image2 == null) throw new ArgumentNullException(StringTable.GetString091());
-			ImageSource irregularBitmap = image2 as ImageSource;
-			if (irregularBitmap == null) throw new NotSupportedException(StringTable.GetString092());
-			if (Width != irregularBitmap.Width || Height != irregularBitmap.Height) throw new ArgumentException(StringTable.GetString093(), StringTable.GetString091());
+			ImageSource other = image2 as ImageSource;
+			if (other == null) throw new NotSupportedException(StringTable.GetString092());
+			if (Width != other.Width || Height != other.Height) throw new ArgumentException(StringTable.GetString093(), StringTable.GetString091());
 			if (brightnessScale < 0f || brightnessScale > 2f) throw new ArgumentOutOfRangeException(StringTable.GetString094());
 
 			ImageSource newImg = CreateBlankFrom(this);
@@ -695,9 +695,9 @@ namespace App.Pipeline {
 			for (int i = 0; i < Height; i++) {
 				RowAddTask j = new RowAddTask();
 				j.SetSource(GetPixels());
-				j.SetSecond(irregularBitmap.GetPixels());
+				j.SetSecond(other.GetPixels());
 				j.SetSourceOffset(PixelIndex(0, i));
-				j.SetSecondOffset(irregularBitmap.PixelIndex(0, i));
+				j.SetSecondOffset(other.PixelIndex(0, i));
 				j.SetDest(newImg.GetPixels());
 				j.SetDestOffset(newImg.PixelIndex(0, i));
 				j.SetPixelCount(Width);
@@ -714,19 +714,19 @@ namespace App.Pipeline {
 		/// </summary>
 		public IBitmapImage Difference(IBitmapImage diffImage) {
 			if (diffImage == null) throw new ArgumentNullException(StringTable.GetString095());
-			ImageSource irregularBitmap = diffImage as ImageSource;
-			if (irregularBitmap == null) throw new NotSupportedException(StringTable.GetString096());
-			if (Width != irregularBitmap.Width || Height != irregularBitmap.Height) throw new InvalidOperationException(StringTable.GetString097());
+			ImageSource other = diffImage as ImageSource;
+			if (other == null) throw new NotSupportedException(StringTable.GetString096());
+			if (Width != other.Width || Height != other.Height) throw new InvalidOperationException(StringTable.GetString097());
 			ImageSource newImg = CreateBlankFrom(this);
 
 			List<IRunnable> l = new List<IRunnable>(Height);
 			for (int i = 0; i < Height; i++) {
 				RowDifferenceTask j = new RowDifferenceTask();
 				j.SetSource(GetPixels());
-				j.SetSecond(irregularBitmap.GetPixels());
+				j.SetSecond(other.GetPixels());
 				j.SetDest(newImg.GetPixels());
 				j.SetSourceOffset(PixelIndex(0, i));
-				j.SetSecondOffset(irregularBitmap.PixelIndex(0, i));
+				j.SetSecondOffset(other.PixelIndex(0, i));
 				j.SetDestOffset(newImg.PixelIndex(0, i));
 				j.SetPixelCount(Width);
 				l.Add(j);
@@ -743,9 +743,9 @@ namespace App.Pipeline {
 		/// </summary>
 		public IBitmapImage Subtract(IBitmapImage diffImage, float brightnessScale) {
 			if (diffImage == null) throw new ArgumentNullException(StringTable.GetString095());
-			ImageSource irregularBitmap = diffImage as ImageSource;
-			if (irregularBitmap == null) throw new NotSupportedException(StringTable.GetString096());
-			if (Width != irregularBitmap.Width || Height != irregularBitmap.Height) throw new InvalidOperationException(StringTable.GetString097());
+			ImageSource other = diffImage as ImageSource;
+			if (other == null) throw new NotSupportedException(StringTable.GetString096());
+			if (Width != other.Width || Height != other.Height) throw new InvalidOperationException(StringTable.GetString097());
 			if (brightnessScale < 0 || brightnessScale > 3)
 				throw new ArgumentOutOfRangeException(StringTable.GetString094());
 			ImageSource newImg = CreateBlankFrom(this);
@@ -754,10 +754,10 @@ namespace App.Pipeline {
 			for (int r = 0; r < Height; r++) {
 				BlendFilter xx = new BlendFilter();
 				xx.SourcePixels = GetPixels();
-				xx.OverlayPixels = irregularBitmap.GetPixels();
+				xx.OverlayPixels = other.GetPixels();
 				xx.DestPixels = newImg.GetPixels();
 				xx.SourceOffset = PixelIndex(0, r);
-				xx.OverlayOffset = irregularBitmap.PixelIndex(0, r);
+				xx.OverlayOffset = other.PixelIndex(0, r);
 				xx.DestOffset = newImg.PixelIndex(0, r);
 				xx.PixelCount = Width;
 
@@ -2186,9 +2186,9 @@ namespace App.Pipeline {
 		/// <param name="boolMask">Must be of same dimensions and colour depth as original, greyscale</param>
 		public IBitmapImage LogicalAnd(IBitmapImage boolMask) {
 			if (boolMask == null) throw new ArgumentNullException(StringTable.GetString117());
-			ImageSource irregularBitmap = boolMask as ImageSource;
-			if (irregularBitmap == null) throw new NotSupportedException(StringTable.GetString118());
-			if (Width != irregularBitmap.Width || Height != irregularBitmap.Height) throw new ArgumentException(StringTable.GetString093(), StringTable.GetString117());
+			ImageSource other = boolMask as ImageSource;
+			if (other == null) throw new NotSupportedException(StringTable.GetString118());
+			if (Width != other.Width || Height != other.Height) throw new ArgumentException(StringTable.GetString093(), StringTable.GetString117());
 
 			ImageSource newImg = CreateBlankFrom(this);
 
@@ -2196,11 +2196,11 @@ namespace App.Pipeline {
 			for (int i = 0; i < Height; i++) {
 				MaskedBlend j = new MaskedBlend();
 				j.SourcePixels = GetPixels();
-				j.MaskPixels = irregularBitmap.GetPixels();
+				j.MaskPixels = other.GetPixels();
 				j.DestPixels = newImg.GetPixels();
 				j.DestOffset = newImg.PixelIndex(0, i);
 				j.SourceOffset = PixelIndex(0, i);
-				j.MaskOffset = irregularBitmap.PixelIndex(0, i);
+				j.MaskOffset = other.PixelIndex(0, i);
 				j.PixelCount = Width;
 				l.Add(j);
 			}
@@ -2213,9 +2213,9 @@ namespace App.Pipeline {
 		/// <param name="boolMask">image combined with this image</param>
 		public IBitmapImage LogicalXor(IBitmapImage boolMask) {
 			if (boolMask == null) throw new ArgumentNullException(StringTable.GetString117());
-			ImageSource irregularBitmap = boolMask as ImageSource;
-			if (irregularBitmap == null) throw new NotSupportedException(StringTable.GetString118());
-			if (Width != irregularBitmap.Width || Height != irregularBitmap.Height) throw new ArgumentException(StringTable.GetString093(), StringTable.GetString117());
+			ImageSource other = boolMask as ImageSource;
+			if (other == null) throw new NotSupportedException(StringTable.GetString118());
+			if (Width != other.Width || Height != other.Height) throw new ArgumentException(StringTable.GetString093(), StringTable.GetString117());
 
 			ImageSource newImg = CreateBlankFrom(this);
 
@@ -2223,11 +2223,11 @@ namespace App.Pipeline {
 			for (int i = 0; i < Height; i++) {
 				InvertedMaskedBlend j = new InvertedMaskedBlend();
 				j.SourcePixels = GetPixels();
-				j.MaskPixels = irregularBitmap.GetPixels();
+				j.MaskPixels = other.GetPixels();
 				j.DestPixels = newImg.GetPixels();
 				j.DestOffset = newImg.PixelIndex(0, i);
 				j.SourceOffset = PixelIndex(0, i);
-				j.MaskOffset = irregularBitmap.PixelIndex(0, i);
+				j.MaskOffset = other.PixelIndex(0, i);
 				j.PixelCount = Width;
 				l.Add(j);
 			}
@@ -2248,9 +2248,9 @@ namespace App.Pipeline {
 		/// <param name="intersectColour">Colour to set pixels to where intersections ocur</param>
 		public IBitmapImage LogicalDifference(IBitmapImage diffImage, float matchAccuracy, int intersectColour) {
 			if (diffImage == null) throw new ArgumentNullException(StringTable.GetString095());
-			ImageSource irregularBitmap = diffImage as ImageSource;
-			if (irregularBitmap == null) throw new NotSupportedException(StringTable.GetString096());
-			if (Width != irregularBitmap.Width || Height != irregularBitmap.Height) throw new InvalidOperationException(StringTable.GetString119());
+			ImageSource other = diffImage as ImageSource;
+			if (other == null) throw new NotSupportedException(StringTable.GetString096());
+			if (Width != other.Width || Height != other.Height) throw new InvalidOperationException(StringTable.GetString119());
 			if (matchAccuracy < 0f || matchAccuracy > 1f) throw new ArgumentOutOfRangeException(StringTable.GetString120());
 			// Only 24-bit colours are allowed.
 			if (intersectColour < 0 || intersectColour > 16777215) throw new ArgumentOutOfRangeException(StringTable.GetString121(), StringTable.GetString122());
@@ -2264,10 +2264,10 @@ namespace App.Pipeline {
 			for (int i = 0; i < Height; i++) {
 				ColorKeyer j = new ColorKeyer();
 				j.SourcePixels = GetPixels();
-				j.MaskPixels = irregularBitmap.GetPixels();
+				j.MaskPixels = other.GetPixels();
 				j.DestPixels = newImg.GetPixels();
 				j.SourceOffset = PixelIndex(0, i);
-				j.MaskOffset = irregularBitmap.PixelIndex(0, i);
+				j.MaskOffset = other.PixelIndex(0, i);
 				j.DestOffset = newImg.PixelIndex(0, i);
 				j.PixelCount = Width;
 				j.Threshold = diffR;
